@@ -5,7 +5,7 @@ internal sealed record BrowserAuthenticationContextResponse(
     Guid TenantId,
     Guid LegalEntityId,
     IReadOnlyList<string> AllowedCertificateSha256,
-    string SelectedCertificateSha256,
+    string? SelectedCertificateSha256,
     bool ProductionEnabled,
     int UpstreamRequestsSent,
     bool SecretValuesExposed);

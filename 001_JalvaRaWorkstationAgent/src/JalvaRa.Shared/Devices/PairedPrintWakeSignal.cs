@@ -35,7 +35,7 @@ internal sealed class PairedPrintWakeSignal : IDisposable
         }
     }
 
-    internal Task<bool> WaitAsync(TimeSpan timeout, CancellationToken ct)
+    internal Task<bool> WaitAsync(TimeSpan timeout, CancellationToken ct = default)
     {
         return Task.Run(() =>
         {

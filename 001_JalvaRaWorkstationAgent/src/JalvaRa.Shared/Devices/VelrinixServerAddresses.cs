@@ -10,18 +10,18 @@ namespace JalvaRa.Shared.Devices;
 // offline to the primary address.
 public static class VelrinixServerAddresses
 {
-    public static readonly Uri Primary = new("https://primary.fulfillment.example/", UriKind.Absolute);
+    public static readonly Uri Primary = new("https://primary.server.example/", UriKind.Absolute);
     public static readonly IReadOnlyList<Uri> Allowed = new[]
     {
         Primary,
-        new Uri("https://retired.fulfillment.example/", UriKind.Absolute)
+        new Uri("https://legacy.server.example/", UriKind.Absolute)
     }.ToImmutableArray();
 
-    public const string Retired = "https://retired.fulfillment.example/";
+    public const string Retired = "https://legacy.server.example/";
     public static IReadOnlyList<string> Origins { get; } = new[]
     {
-        "https://primary.fulfillment.example",
-        "https://retired.fulfillment.example"
+        "https://portal-a.example",
+        "https://portal-b.example"
     }.ToImmutableArray();
     public static string FrameAncestors { get; } = string.Join(' ', Origins);
 
@@ -35,7 +35,7 @@ public static class VelrinixServerAddresses
         address is not null && Uri.TryCreate(address, UriKind.Absolute, out var parsed) &&
         IsAllowed(parsed) && string.Equals(address, parsed.AbsoluteUri, StringComparison.Ordinal);
 
-    public static string Migrate(string address) =>
+    public static string? Migrate(string? address) =>
         string.Equals(address, Retired, StringComparison.Ordinal) ? Primary.AbsoluteUri : address;
 
     public static Uri Migrate(Uri address) =>

@@ -121,8 +121,8 @@ internal sealed partial class AgentStateMachine : IDisposable
             schema = "jalvara.chz-agent-policy-envelope.v1",
             payloadBase64 = Convert.ToBase64String(payload),
             signatureBase64 = Convert.ToBase64String(signature),
-            privateKeyPkcs8Base64 = false,
-            systemProtectedPrivateKey = false
+            deviceTokenExposed = false,
+            signingKeyExposed = false
         });
 
         try
@@ -289,7 +289,7 @@ internal sealed partial class AgentStateMachine : IDisposable
                 selectedTenant.LegalEntityId,
                 selectedTenant.AllowedCertificateSha256.ToArray(),
                 selectedCertificate?.FingerprintSha256,
-                policy!.ProductionEnabled);
+                policy!.ProductionEnabled, 0, false);
         }
     }
 
@@ -988,7 +988,7 @@ internal sealed partial class AgentStateMachine : IDisposable
             session?.SessionId,
             session?.ExpiresAtUtc,
             probeStage.ToString(),
-            productionEnabled: policy?.ProductionEnabled ?? false);
+            policy?.ProductionEnabled ?? false, 0, false);
     }
 
     private OperationAcceptedResponse AcceptedUnsafe(string resultCode)
@@ -999,7 +999,7 @@ internal sealed partial class AgentStateMachine : IDisposable
             resultCode,
             session?.SessionId,
             session?.ExpiresAtUtc,
-            productionEnabled: policy?.ProductionEnabled ?? false);
+            policy?.ProductionEnabled ?? false, 0, false);
     }
 
     private ChzProbeResponse ProbeAcceptedUnsafe(
@@ -1014,7 +1014,7 @@ internal sealed partial class AgentStateMachine : IDisposable
             resultCode,
             "mock-only",
             mockItems,
-            trueApiCallPerformed: policy?.ProductionEnabled ?? false);
+            0, policy?.ProductionEnabled ?? false, false, false);
     }
 
     private static void ValidateSchema(string schema, string expected)

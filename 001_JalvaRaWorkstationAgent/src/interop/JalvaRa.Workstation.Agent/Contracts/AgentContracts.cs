@@ -16,7 +16,7 @@ internal enum AgentPhase
     SessionEnded
 }
 
-internal sealed record PairingStartRequest(int Capabilities = 2);
+internal sealed record PairingStartRequest(int Capabilities = 3);
 
 internal sealed record AgentErrorResponse(
     string Schema,

@@ -1,0 +1,119 @@
+using JalvaRa.Shared.Devices;
+using JalvaRa.Workstation.Agent.Contracts;
+using JalvaRa.Workstation.Agent.Security;
+using JalvaRa.Workstation.Agent.Services;
+
+namespace JalvaRa.Workstation.Agent;
+
+internal static class Program
+{
+    private const string ErrorSchema = "velrinix.workstation-agent.error.v1";
+
+    internal static async Task<int> Main(string[] args)
+    {
+        if (args is ["--self-test"])
+        {
+            return await AgentSelfTest.RunAsync();
+        }
+
+        Directory.CreateDirectory(AgentSettings.Directory);
+        var migrated = VelrinixServerAddresses.MigrateSettingsFile(AgentSettings.FilePath);
+        var settings = AgentSettings.Load(AgentSettings.FilePath);
+        var security = new LoopbackSecurityOptions { Port = settings.Port };
+
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            Args = args,
+            ContentRootPath = AppContext.BaseDirectory,
+            WebRootPath = Path.Combine(AppContext.BaseDirectory, "wwwroot"),
+        });
+        builder.WebHost.ConfigureKestrel(kestrel =>
+        {
+            kestrel.AddServerHeader = false;
+            kestrel.Limits.MaxRequestBodySize = LoopbackSecurityOptions.MaximumRequestBodyBytes;
+            kestrel.Listen(IPAddress.Loopback, settings.Port);
+        });
+        builder.Services.Configure<RouteHandlerOptions>(options => options.ThrowOnBadRequest = true);
+        builder.Services.AddSingleton(settings);
+        builder.Services.AddSingleton(security);
+        builder.Services.AddSingleton(TimeProvider.System);
+        builder.Services.AddSingleton(_ => new AgentStateMachine(TimeProvider.System, 1L, 540));
+        builder.Services.AddSingleton<TrueApiSessionVault>();
+        builder.Services.AddSingleton(new ChzVerificationWorkerTelemetry(settings.VerificationWorkerEnabled, TimeProvider.System));
+
+        await using var app = builder.Build();
+        if (migrated)
+        {
+            AgentStartupLog.ServerAddressMigrated(app.Logger, "migrated");
+        }
+
+        app.UseMiddleware<LoopbackSecurityMiddleware>(security);
+        app.Use(async (context, next) =>
+        {
+            try
+            {
+                await next(context);
+            }
+            catch (AgentStateException error) when (!context.Response.HasStarted)
+            {
+                context.Response.StatusCode = error.StatusCode;
+                await context.Response.WriteAsJsonAsync(new AgentErrorResponse(
+                    ErrorSchema,
+                    error.Code,
+                    error.Retryable,
+                    error.ProductionEnabled,
+                    error.UpstreamRequestsSent,
+                    false));
+            }
+        });
+        app.UseDefaultFiles();
+        app.UseStaticFiles();
+        MapRoutes(app);
+
+        await app.RunAsync();
+        return 0;
+    }
+
+    private static void MapRoutes(WebApplication app)
+    {
+        app.MapGet("/v1/health", (AgentSettings settings, AgentStateMachine state, TrueApiSessionVault vault,
+            ChzVerificationWorkerTelemetry telemetry) =>
+        {
+            var session = vault.GetSnapshot();
+            var worker = telemetry.GetSnapshot();
+            return new AgentHealthResponse(
+                "velrinix.workstation-agent.health.v1",
+                AgentBuildInfo.VersionText,
+                AgentBuildInfo.RuntimeMode,
+                SignedWorkstationPolicyContract.RunFixedSelfTest(),
+                OperatingSystem.IsWindows(),
+                session.Present,
+                state.GetSnapshot().ProductionEnabled,
+                worker.ClaimRequestsSent + worker.TrueApiRequestsSent + worker.CompletionRequestsSent,
+                worker.Enabled,
+                worker.Phase,
+                worker.CircuitOpen,
+                worker.LastSafeCode,
+                worker.LastTrueApiSafeCode,
+                worker.LastUpdatedAtUtc,
+                worker.ClaimRequestsSent,
+                worker.LeasesReceived,
+                worker.CompletionRequestsSent,
+                false,
+                AgentBuildInfo.Revision,
+                false,
+                false);
+        });
+        app.MapGet("/v1/state", (AgentStateMachine state) => state.GetSnapshot());
+        app.MapPost("/v1/policy/apply", (ApplyPolicyRequest request, AgentStateMachine state) => state.ApplyPolicy(request));
+        app.MapPost("/v1/tenant/select", (SelectTenantRequest request, AgentStateMachine state) => state.SelectTenant(request));
+        app.MapPost("/v1/certificate/select", (SelectCertificateRequest request, AgentStateMachine state) => state.SelectCertificate(request));
+        app.MapPost("/v1/session/start", (StartSessionRequest request, AgentStateMachine state) => state.StartSession(request));
+        app.MapPost("/v1/session/end", (EndSessionRequest request, AgentStateMachine state) => state.EndSession(request));
+        app.MapPost("/v1/chz/probes/mods-list", (ChzModsListProbeRequest request, AgentStateMachine state) => state.ValidateModsListProbe(request));
+        app.MapPost("/v1/chz/probes/participants", (ChzParticipantsProbeRequest request, AgentStateMachine state) => state.ValidateParticipantsProbe(request));
+        app.MapPost("/v1/chz/browser-auth/context", (BrowserAuthenticationContextRequest request, AgentStateMachine state) =>
+            state.GetBrowserAuthenticationContext(request));
+        app.MapPost("/v1/chz/browser-auth/organizations", (AgentStateMachine state) => state.GetBrowserOrganizations());
+    }
+}
