@@ -22,6 +22,7 @@ internal static class AgentSelfTest
             ["chzWorkerTimingSafety"] = () => Task.FromResult(ChzVerificationQueueWorker.RunTimingSafetySelfTest()),
             ["chzWorkerServerFailureClassification"] = () => Task.FromResult(ChzVerificationQueueWorker.RunServerFailureClassificationSelfTest()),
             ["chzWorkerCompletionContract"] = () => Task.FromResult(ChzVerificationQueueWorker.RunCompletionContractSelfTest()),
+            ["devicePairingClient"] = async () => await DevicePairingClientSelfTest.RunAsync() is not null,
             ["chzWorkerRetry"] = () => Task.FromResult(ChzVerificationQueueWorker.RunChzRetrySelfTest()),
         };
 
@@ -31,8 +32,9 @@ internal static class AgentSelfTest
         {
             return await Checks[name]();
         }
-        catch (Exception)
+        catch (Exception error)
         {
+            Console.Error.WriteLine(name + ": " + error);
             return false;
         }
     }

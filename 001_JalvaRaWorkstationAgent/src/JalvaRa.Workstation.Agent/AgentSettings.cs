@@ -8,7 +8,8 @@ internal sealed record AgentSettings(
     int Port = 28765,
     string ServerUrl = "https://primary.server.example/",
     string WorkstationId = "",
-    bool VerificationWorkerEnabled = false)
+    bool VerificationWorkerEnabled = false,
+    bool DevicePairingEnabled = true)
 {
     internal static string Directory => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),

@@ -2,10 +2,11 @@ using JalvaRa.Shared.Devices;
 using JalvaRa.Workstation.Agent.Contracts;
 using JalvaRa.Workstation.Agent.Security;
 using JalvaRa.Workstation.Agent.Services;
+using Microsoft.AspNetCore.DataProtection;
 
 namespace JalvaRa.Workstation.Agent;
 
-internal static class Program
+internal static partial class Program
 {
     private const string ErrorSchema = "velrinix.workstation-agent.error.v1";
 
@@ -40,6 +41,11 @@ internal static class Program
         builder.Services.AddSingleton(_ => new AgentStateMachine(TimeProvider.System, 1L, 540));
         builder.Services.AddSingleton<TrueApiSessionVault>();
         builder.Services.AddSingleton(new ChzVerificationWorkerTelemetry(settings.VerificationWorkerEnabled, TimeProvider.System));
+        builder.Services.AddSingleton(CreatePairingClient(settings));
+        builder.Services.AddHostedService<DevicePairingPollWorker>();
+        AddChzSignIn(builder, settings);
+        AddChzVerification(builder, settings);
+        AddWithdrawals(builder, settings);
 
         await using var app = builder.Build();
         if (migrated)
@@ -69,13 +75,87 @@ internal static class Program
         app.UseDefaultFiles();
         app.UseStaticFiles();
         MapRoutes(app);
+        MapChzSignIn(app);
+        MapChzVerification(app);
+        MapWithdrawals(app);
+        MapWorkplace(app);
 
         await app.RunAsync();
         return 0;
     }
 
+    // Each area registers its services and maps its routes in its own Program.*.cs part.
+    static partial void AddChzSignIn(WebApplicationBuilder builder, AgentSettings settings);
+
+    static partial void AddChzVerification(WebApplicationBuilder builder, AgentSettings settings);
+
+    static partial void AddWithdrawals(WebApplicationBuilder builder, AgentSettings settings);
+
+    static partial void MapChzSignIn(WebApplication app);
+
+    static partial void MapChzVerification(WebApplication app);
+
+    static partial void MapWithdrawals(WebApplication app);
+
+    static partial void MapWorkplace(WebApplication app);
+
+    // The key ring and state the print agent's PairedPrintIdentity reads.
+    private static DevicePairingClient CreatePairingClient(AgentSettings settings)
+    {
+        var root = Path.Combine(AgentSettings.Directory, "DevicePairing");
+        var keys = DataProtectionProvider.Create(new DirectoryInfo(Path.Combine(root, "keys")), options =>
+        {
+            options.SetApplicationName("JalvaRa.Workstation.DevicePairing");
+            if (OperatingSystem.IsWindows())
+            {
+                options.ProtectKeysWithDpapi();
+            }
+        });
+        return new DevicePairingClient(
+            settings.DevicePairingEnabled,
+            Path.Combine(root, "state"),
+            keys.CreateProtector("device-pairing-state-v1"),
+            CreateServerClient(settings));
+    }
+
+    private static HttpClient CreateServerClient(AgentSettings settings) =>
+        new(new SocketsHttpHandler
+        {
+            AllowAutoRedirect = false,
+            UseCookies = false,
+            UseProxy = false,
+            ConnectTimeout = TimeSpan.FromSeconds(10),
+        }, disposeHandler: true)
+        {
+            BaseAddress = settings.ServerBaseAddress,
+            Timeout = TimeSpan.FromSeconds(30),
+        };
+
+    // The pairing client and the print launcher refuse with InvalidOperationException(code).
+    private static async Task<T> Refusal<T>(Func<Task<T>> action, int statusCode)
+    {
+        try
+        {
+            return await action();
+        }
+        catch (InvalidOperationException error)
+        {
+            throw new AgentStateException(error.Message, statusCode);
+        }
+    }
+
     private static void MapRoutes(WebApplication app)
     {
+        app.MapPost("/v1/device-pairing/state", (DevicePairingClient pairing, CancellationToken ct) => pairing.StateAsync(ct));
+        app.MapPost("/v1/device-pairing/start", (PairingStartRequest request, DevicePairingClient pairing, CancellationToken ct) =>
+            Refusal(() => pairing.StartAsync(Environment.MachineName, ct, (DeviceCapabilities)request.Capabilities), 400));
+        app.MapPost("/v1/device-pairing/poll", (DevicePairingClient pairing, CancellationToken ct) =>
+            DevicePairingPollWorker.PollAsync(pairing, ct));
+        app.MapPost("/v1/device-pairing/configure-print", () => Refusal(() =>
+        {
+            PairedPrintConfigurationLauncher.Open();
+            return Task.FromResult<object>(new { opened = true });
+        }, 409));
         app.MapGet("/v1/health", (AgentSettings settings, AgentStateMachine state, TrueApiSessionVault vault,
             ChzVerificationWorkerTelemetry telemetry) =>
         {

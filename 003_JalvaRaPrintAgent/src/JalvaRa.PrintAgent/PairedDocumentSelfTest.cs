@@ -44,7 +44,7 @@ internal static class PairedDocumentSelfTest
         using var server = new Server(lease);
         using var http = new HttpClient(server, false)
         {
-            BaseAddress = new Uri("https://print-service.example/")
+            BaseAddress = Shared.Devices.VelrinixServerAddresses.Primary
         };
         var first = new PairedPrintTransport(http);
         var settingsPath = Path.Combine(directory, "document-settings", "paired-settings.json");
@@ -63,7 +63,7 @@ internal static class PairedDocumentSelfTest
         File.WriteAllText(settingsPath, JsonSerializer.Serialize(new
         {
             schema = "jalvara.paired-print-settings.v1",
-            thermalEnabled = true,
+            enabled = true,
             owner = binding.Owner,
             account = binding.Account,
             warehouse = binding.Warehouse,
@@ -76,7 +76,7 @@ internal static class PairedDocumentSelfTest
         File.WriteAllText(settingsPath, JsonSerializer.Serialize(new
         {
             schema = "jalvara.paired-print-settings.v2",
-            thermalEnabled = true,
+            enabled = true,
             owner = binding.Owner,
             account = binding.Account,
             warehouse = binding.Warehouse,

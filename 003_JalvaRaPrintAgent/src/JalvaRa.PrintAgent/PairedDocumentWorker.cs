@@ -25,7 +25,7 @@ sealed class PairedDocumentWorker
         this.printThermal = printThermal;
     }
     internal async Task<bool> StepAsync(PairedDeviceToken identity, PairedPrintBinding binding,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         PairedDocumentReceipt recovered = receipts.Read();
         if (recovered != null) { await Acknowledge(recovered); return true; }

@@ -11,7 +11,7 @@ internal static class PairedPrintRecovery
             throw new HttpRequestException("PAIRED_PRINT_SERVER_TEMPORARILY_UNAVAILABLE", null, status);
     }
 
-    internal static async Task<bool> AttemptAsync(Func<Task> action, CancellationToken ct)
+    internal static async Task<bool> AttemptAsync(Func<Task> action, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
         try { await action(); return true; }

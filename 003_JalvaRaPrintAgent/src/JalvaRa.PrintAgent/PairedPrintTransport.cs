@@ -85,7 +85,7 @@ internal sealed class PairedPrintTransport
     }
 
     internal async Task<PairedPrintLease?> ClaimAsync(PairedDeviceToken identity, PairedPrintBinding binding,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         RequireTarget();
     ValidateBinding(binding);
@@ -95,7 +95,7 @@ internal sealed class PairedPrintTransport
             organizationId = binding.Owner,
             marketplaceAccountId = binding.Account,
             localWarehouseId = binding.Warehouse,
-            onlyQueued = true
+            acceptSupplyQr = true
         });
         request.Headers.Add("X-VELRINIX-Print-Media", MediaSupport(binding));
         using HttpResponseMessage response = await http.SendAsync(request,
@@ -118,7 +118,7 @@ internal sealed class PairedPrintTransport
     }
 
     internal async Task<PairedDocumentLease?> ClaimDocumentAsync(PairedDeviceToken identity, PairedPrintBinding binding,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         RequireTarget();
         ValidateBinding(binding);
@@ -167,7 +167,7 @@ internal sealed class PairedPrintTransport
             organizationId = binding.Owner,
             documentJobId = lease.JobId,
             leaseToken = lease.LeaseToken,
-            success = printed,
+            printed,
             retryable,
             safeStatusCode = safeCode,
             localWarehouseId = binding.Warehouse,
@@ -257,7 +257,7 @@ internal sealed class PairedPrintTransport
         }
     }
 
-    internal async Task<PrintConfiguration> ConfigurationAsync(PairedDeviceToken identity, CancellationToken ct)
+    internal async Task<PrintConfiguration> ConfigurationAsync(PairedDeviceToken identity, CancellationToken ct = default)
     {
         RequireTarget();
         using HttpRequestMessage request = Request("configuration", identity, new { schema = "jalvara.paired-print-configuration.v1", workstationId = identity.WorkstationId });
@@ -292,21 +292,21 @@ internal sealed class PairedPrintTransport
         => !string.IsNullOrWhiteSpace(value) && value.Length <= 256 && !value.Any(char.IsControl);
 
     internal async Task CompleteAsync(PairedDeviceToken identity, PairedPrintBinding binding, PairedPrintLease lease,
-        bool printed, bool retryable, string? safeCode, CancellationToken ct)
+        bool printed, bool retryable, string? safeCode = null, CancellationToken ct = default)
     {
         RequireTarget();
         ValidateBinding(binding);
         ValidateIdentity(identity, binding, lease);
         if ((!printed || retryable) && (safeCode == null || safeCode.Length > 128 || safeCode.Any(char.IsControl)))
             throw Failure("PAIRED_PRINT_COMPLETION_INVALID");
-        using HttpRequestMessage request = Request("complete", identity, new
+        using HttpRequestMessage request = Request(lease.ArtifactKind == "ozon_package_label" ? "ozon/complete" : "complete", identity, new
         {
             schema = "jalvara.paired-print-completion.v1",
             workstationId = identity.WorkstationId,
             organizationId = binding.Owner,
             printJobId = lease.JobId,
             leaseToken = lease.LeaseToken,
-            success = printed,
+            printed,
             retryable,
             safeStatusCode = safeCode,
             localWarehouseId = binding.Warehouse,
@@ -315,6 +315,8 @@ internal sealed class PairedPrintTransport
         using HttpResponseMessage response = await http.SendAsync(request,
             HttpCompletionOption.ResponseHeadersRead, ct);
     PairedPrintRecovery.CheckStatus(response.StatusCode);
+        if (response.StatusCode == HttpStatusCode.Conflict && await IsSupersededAsync(response.Content, ct))
+            throw Failure("PAIRED_PRINT_LEASE_SUPERSEDED");
         if (response.StatusCode != HttpStatusCode.OK)
             throw Failure("PAIRED_PRINT_COMPLETION_REJECTED");
         byte[] response_body = await Read(response.Content, 4096, ct);

@@ -41,7 +41,7 @@ static class WindowsDocumentPrinter
             if (!document.PrinterSettings.IsValid)
                 throw new InvalidPrinterException(document.PrinterSettings);
             PaperSize a4 = document.PrinterSettings.PaperSizes.Cast<PaperSize>()
-                .FirstOrDefault(p => p.Kind == PaperKind.A4)
+                .FirstOrDefault(p => p.Kind == PaperKind.A4 || p.PaperName == "A4") // Unix: by name
                 ?? throw new InvalidOperationException("PRINT_A4_PAPER_UNAVAILABLE");
             document.DefaultPageSettings.PaperSize = a4;
             document.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
@@ -56,7 +56,9 @@ static class WindowsDocumentPrinter
                 Graphics graphics = e.Graphics
                     ?? throw new InvalidOperationException("Printer graphics are unavailable.");
                 Image image = images[index];
-                RectangleF area = e.PageSettings.PrintableArea;
+                // System.Drawing on Unix reports no printable area: the whole A4 sheet is used there.
+                RectangleF area = e.PageSettings.PrintableArea is { IsEmpty: false } printable
+                    ? printable : new RectangleF(0, 0, a4.Width, a4.Height);
                 float availableWidth = e.PageSettings.Landscape ? area.Height : area.Width;
                 float availableHeight = e.PageSettings.Landscape ? area.Width : area.Height;
                 float scale = Math.Min(availableWidth / image.Width,

@@ -32,7 +32,7 @@ internal static class PairedPrintTransportSelfTest
             "synthetic-order", "png", Convert.ToBase64String(encoded.ToArray()), false,
             binding.Warehouse, "order_sticker");
         using var scripted = new Scripted(identity, lease);
-        using var client = new HttpClient(scripted, disposeHandler: false) { BaseAddress = new Uri("https://api.print-service.example/") };
+        using var client = new HttpClient(scripted, disposeHandler: false) { BaseAddress = VelrinixServerAddresses.Primary };
         var transport = new PairedPrintTransport(client);
         var checks = await PairedPrintWakeSelfTest.RunAsync();
         var queueSecondAccount = Guid.NewGuid();
@@ -432,7 +432,9 @@ internal static class PairedPrintTransportSelfTest
         }
         Require(rejectedConfiguration && PairedPrintEntryPoint.ReadBinding(settingsPath).Printer == "Synthetic replacement");
         checks++;
+#if WINDOWS
         PairedPrintConfigurationForm.RenderSyntheticPreview(Path.Combine(directory, "configuration-preview.png"));
+#endif
         checks++;
 
         checks += await PairedPrintStartupSelfTest.Run(directory);
@@ -492,7 +494,7 @@ internal static class PairedPrintTransportSelfTest
         {
             Calls++;
             var uri = request.RequestUri ?? throw new InvalidOperationException("SYNTHETIC_URI_REQUIRED");
-            Require(uri.Host == "api.print-service.example" && uri.Scheme == Uri.UriSchemeHttps &&
+            Require(uri.Host == VelrinixServerAddresses.Primary.Host && uri.Scheme == Uri.UriSchemeHttps &&
                 request.Headers.Authorization?.Parameter == identity.Encode() &&
                 request.Headers.GetValues("X-VELRINIX-Request").Single() == "1");
             if (OverrideStatus is { } forcedStatus)
@@ -540,7 +542,7 @@ internal static class PairedPrintTransportSelfTest
                 {
                     return new HttpResponseMessage(status)
                     {
-                        Content = CompletionCode is null ? null : JsonContent.Create(new { error = CompletionCode })
+                        Content = CompletionCode is null ? null : JsonContent.Create(new { code = CompletionCode })
                     };
                 }
                 if (FailCompletion)

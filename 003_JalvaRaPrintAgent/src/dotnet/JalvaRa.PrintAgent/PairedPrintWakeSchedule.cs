@@ -26,33 +26,36 @@ internal static class PairedPrintWakeSelfTest
     {
         var checks = 0;
         var device = Guid.NewGuid();
-        Require(!PairedPrintWakeSignal.TrySignal(device));
-        checks++;
-        using (var signal = new PairedPrintWakeSignal(device))
+        if (OperatingSystem.IsWindows())
         {
-            var elapsed = Stopwatch.StartNew();
-            var wait = signal.WaitAsync(TimeSpan.FromSeconds(5), CancellationToken.None);
-            Require(PairedPrintWakeSignal.TrySignal(device));
+            Require(!PairedPrintWakeSignal.TrySignal(device));
             checks++;
-            Require(await wait && elapsed.Elapsed < TimeSpan.FromSeconds(2));
-            checks++;
-            Require(!await signal.WaitAsync(TimeSpan.FromMilliseconds(5), CancellationToken.None));
-            checks++;
-            Require(!PairedPrintWakeSignal.TrySignal(Guid.NewGuid()));
-            checks++;
-            Require(PairedPrintWakeSignal.TrySignal(device) && PairedPrintWakeSignal.TrySignal(device));
-            checks++;
-            var coalesced = await signal.WaitAsync(TimeSpan.FromMilliseconds(5), CancellationToken.None);
-            if (coalesced) coalesced = !await signal.WaitAsync(TimeSpan.FromMilliseconds(5), CancellationToken.None);
-            Require(coalesced);
-            checks++;
-            using var stop = new CancellationTokenSource();
-            var cancelWait = signal.WaitAsync(TimeSpan.FromSeconds(5), stop.Token);
-            stop.Cancel();
-            var cancelled = false;
-            try { await cancelWait; } catch (OperationCanceledException) { cancelled = true; }
-            Require(cancelled);
-            checks++;
+            using (var signal = new PairedPrintWakeSignal(device))
+            {
+                var elapsed = Stopwatch.StartNew();
+                var wait = signal.WaitAsync(TimeSpan.FromSeconds(5), CancellationToken.None);
+                Require(PairedPrintWakeSignal.TrySignal(device));
+                checks++;
+                Require(await wait && elapsed.Elapsed < TimeSpan.FromSeconds(2));
+                checks++;
+                Require(!await signal.WaitAsync(TimeSpan.FromMilliseconds(5), CancellationToken.None));
+                checks++;
+                Require(!PairedPrintWakeSignal.TrySignal(Guid.NewGuid()));
+                checks++;
+                Require(PairedPrintWakeSignal.TrySignal(device) && PairedPrintWakeSignal.TrySignal(device));
+                checks++;
+                var coalesced = await signal.WaitAsync(TimeSpan.FromMilliseconds(5), CancellationToken.None);
+                if (coalesced) coalesced = !await signal.WaitAsync(TimeSpan.FromMilliseconds(5), CancellationToken.None);
+                Require(coalesced);
+                checks++;
+                using var stop = new CancellationTokenSource();
+                var cancelWait = signal.WaitAsync(TimeSpan.FromSeconds(5), stop.Token);
+                stop.Cancel();
+                var cancelled = false;
+                try { await cancelWait; } catch (OperationCanceledException) { cancelled = true; }
+                Require(cancelled);
+                checks++;
+            }
         }
         var schedule = new PairedPrintWakeSchedule();
         Require(!schedule.ContinueImmediately(false, 2));

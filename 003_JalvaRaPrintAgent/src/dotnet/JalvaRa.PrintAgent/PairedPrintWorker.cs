@@ -20,7 +20,7 @@ internal sealed class PairedPrintWorker
         this.printByMedia = printByMedia;
     }
 
-    internal async Task<bool> StepAsync(PairedDeviceToken identity, PairedPrintBinding binding, CancellationToken ct)
+    internal async Task<bool> StepAsync(PairedDeviceToken identity, PairedPrintBinding binding, CancellationToken ct = default)
     {
         async Task Acknowledge(PairedPrintReceipt value)
         {

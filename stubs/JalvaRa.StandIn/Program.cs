@@ -1,0 +1,18 @@
+// Stand-in for the VELRINIX backend (https://primary.server.example/) and, later, the True API
+// (https://markirovka.crpt.ru/, https://markirovka.sandbox.crptech.ru/): neither can be reached here.
+// One process, routed by the Host header, on https://127.0.0.1:443; the names reach it through /etc/hosts.
+// The certificate comes from Kestrel's own settings, which stubs/with-stand-ins.sh passes as
+// Kestrel__Certificates__Default__Path and Kestrel__Certificates__Default__KeyPath (PEM files).
+// In-memory state only. Endpoints under /admin/ are for tests and operators.
+using JalvaRa.StandIn;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.WebHost.UseUrls("https://127.0.0.1:443");
+var app = builder.Build();
+
+var velrinix = app.MapGroup("").RequireHost("primary.server.example");
+new VelrinixPairing().Map(velrinix);
+
+// True API hosts (markirovka.crpt.ru, markirovka.sandbox.crptech.ru): endpoints come with the issues that call them.
+
+app.Run();
