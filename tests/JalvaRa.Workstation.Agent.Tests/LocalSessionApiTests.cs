@@ -6,7 +6,7 @@ namespace JalvaRa.Workstation.Agent.Tests;
 public sealed class LocalSessionApiTests
 {
     private const string Certificate = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
-    private static readonly Guid TenantId = Guid.Parse("6d394485-bac7-4478-8ad4-167989757912");
+    internal static readonly Guid TenantId = Guid.Parse("6d394485-bac7-4478-8ad4-167989757912");
     private static readonly Guid LegalEntityId = Guid.Parse("287effb7-1c6e-4d6c-b271-325209534a8f");
 
     internal static object MockPolicy(string schema = "velrinix.workstation-agent.policy.apply.v1") => new
@@ -24,12 +24,9 @@ public sealed class LocalSessionApiTests
         },
     };
 
-    [Fact]
-    public async Task MockSessionRunsFromPolicyToSessionEnd()
+    // Policy apply, tenant select, certificate select and session start; returns the session id.
+    internal static async Task<string> StartMockSessionAsync(AgentProcess agent)
     {
-        await using var agent = await AgentProcess.StartAsync();
-        Assert.Equal("AwaitingPolicy", (string?)(await agent.GetAsync("/v1/state"))["phase"]);
-
         var applied = await agent.PostAsync("/v1/policy/apply", MockPolicy());
         Assert.Equal("POLICY_ACCEPTED", (string?)applied.Body!["resultCode"]);
         var tenant = await agent.PostAsync("/v1/tenant/select", new
@@ -50,7 +47,16 @@ public sealed class LocalSessionApiTests
             requestedShiftMinutes = 30, operatorConfirmedMockSession = true,
         });
         Assert.Equal("MOCK_SESSION_STARTED", (string?)started.Body!["resultCode"]);
-        var sessionId = (string?)started.Body["sessionId"];
+        return (string)started.Body["sessionId"]!;
+    }
+
+    [Fact]
+    public async Task MockSessionRunsFromPolicyToSessionEnd()
+    {
+        await using var agent = await AgentProcess.StartAsync();
+        Assert.Equal("AwaitingPolicy", (string?)(await agent.GetAsync("/v1/state"))["phase"]);
+
+        var sessionId = await StartMockSessionAsync(agent);
         Assert.Equal(sessionId, (string?)(await agent.GetAsync("/v1/state"))["sessionId"]);
 
         var mods = await agent.PostAsync("/v1/chz/probes/mods-list", new

@@ -9,6 +9,8 @@ internal sealed record AgentSettings(
     string ServerUrl = "https://primary.server.example/",
     string WorkstationId = "",
     bool VerificationWorkerEnabled = false,
+    int VerificationPollSeconds = 5,
+    string DeviceTokenFilePath = "",
     bool DevicePairingEnabled = true)
 {
     internal static string Directory => Path.Combine(
