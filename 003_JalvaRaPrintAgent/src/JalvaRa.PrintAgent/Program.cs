@@ -11,6 +11,17 @@ internal static class Program
             case ["--paired-worker"]:
                 return await PairedPrintEntryPoint.RunAsync();
             case ["--configure-paired"]:
+#if WINDOWS
+                if (OperatingSystem.IsWindows())
+                {
+                    PairedPrintConfigurationForm.RunOnSta(() =>
+                    {
+                        Application.EnableVisualStyles();
+                        Application.Run(new PairedPrintConfigurationForm());
+                    });
+                    return 0;
+                }
+#endif
                 Console.WriteLine("PAIRED_PRINT_WINDOWS_REQUIRED");
                 return 3;
             case ["--self-test"]:
