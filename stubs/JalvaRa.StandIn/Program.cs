@@ -11,7 +11,10 @@ builder.WebHost.UseUrls("https://127.0.0.1:443");
 var app = builder.Build();
 
 var velrinix = app.MapGroup("").RequireHost("primary.server.example");
-new VelrinixPairing().Map(velrinix);
+var pairing = new VelrinixPairing();
+pairing.Map(velrinix);
+new VelrinixWithdrawals(pairing).Map(velrinix);
+new TrueApiDocuments().Map(app.MapGroup("").RequireHost("markirovka.crpt.ru"));
 
 // True API hosts (markirovka.crpt.ru, markirovka.sandbox.crptech.ru): endpoints come with the issues that call them.
 

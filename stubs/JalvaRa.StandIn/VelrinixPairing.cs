@@ -105,6 +105,18 @@ internal sealed class VelrinixPairing
         return Connected(request);
     }
 
+    // A paired device's call (Bearer paired-v1:{requestId}:{organizationId}:{base64 credential}), checked against the
+    // stored credential hash: its device id, organization and credential, or null.
+    internal (Guid DeviceId, Guid OrganizationId, byte[] Credential)? Device(HttpRequest http)
+    {
+        string[] parts = http.Headers.Authorization.ToString().Split(':');
+        if (parts.Length != 4 || parts[0] != "Bearer paired-v1" || !Guid.TryParse(parts[1], out Guid id) ||
+            !requests.TryGetValue(id, out Request? request) || request.OrganizationId?.ToString("D") != parts[2] ||
+            HashOf(JsonSerializer.SerializeToElement(new { credential = parts[3] }), "credential") != request.CredentialHash)
+            return null;
+        return (id, request.OrganizationId.Value, Convert.FromBase64String(parts[3]));
+    }
+
     private static IResult Connected(Request request) => Results.Json(new
     {
         state = "connected",

@@ -23,7 +23,9 @@ internal static class AgentSelfTest
             ["chzWorkerServerFailureClassification"] = () => Task.FromResult(ChzVerificationQueueWorker.RunServerFailureClassificationSelfTest()),
             ["chzWorkerCompletionContract"] = () => Task.FromResult(ChzVerificationQueueWorker.RunCompletionContractSelfTest()),
             ["devicePairingClient"] = async () => await DevicePairingClientSelfTest.RunAsync() is not null,
+            ["trueApiDocumentSubmissionTransport"] = async () => await TrueApiDocumentSubmissionTransportSelfTest.RunAsync() > 0,
             ["chzWorkerRetry"] = () => Task.FromResult(ChzVerificationQueueWorker.RunChzRetrySelfTest()),
+            ["placeBridgeSecurity"] = async () => await Security.PlaceBridgeSecuritySelfTest.RunAsync() > 0,
         };
 
     internal static async Task<bool> RunOneAsync(string name)

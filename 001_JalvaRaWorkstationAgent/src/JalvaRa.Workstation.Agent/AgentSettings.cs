@@ -11,7 +11,9 @@ internal sealed record AgentSettings(
     bool VerificationWorkerEnabled = false,
     int VerificationPollSeconds = 5,
     string DeviceTokenFilePath = "",
-    bool DevicePairingEnabled = true)
+    bool DevicePairingEnabled = true,
+    bool PlaceDirectoryEnabled = false,
+    bool DocumentSubmissionEnabled = false)
 {
     internal static string Directory => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),

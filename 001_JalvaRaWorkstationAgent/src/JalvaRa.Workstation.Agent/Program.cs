@@ -118,7 +118,7 @@ internal static partial class Program
             CreateServerClient(settings));
     }
 
-    private static HttpClient CreateServerClient(AgentSettings settings) =>
+    internal static HttpClient CreateServerClient(AgentSettings settings) =>
         new(new SocketsHttpHandler
         {
             AllowAutoRedirect = false,
@@ -181,8 +181,8 @@ internal static partial class Program
                 worker.CompletionRequestsSent,
                 false,
                 AgentBuildInfo.Revision,
-                false,
-                false);
+                settings.PlaceDirectoryEnabled,
+                settings.DocumentSubmissionEnabled);
         });
         app.MapGet("/v1/state", (AgentStateMachine state) => state.GetSnapshot());
         app.MapPost("/v1/policy/apply", (ApplyPolicyRequest request, AgentStateMachine state) => state.ApplyPolicy(request));

@@ -30,7 +30,7 @@ internal sealed class PlaceDirectoryClient : IDisposable
         return new { legalEntityId = proof.Proof.Binding.LegalEntityId };
     }
 
-    internal async Task<object> PlacesAsync(CancellationToken ct)
+    internal async Task<object> PlacesAsync(CancellationToken ct = default)
     {
         if (!await gate.WaitAsync(0, ct))
         {

@@ -406,7 +406,7 @@ internal static class WithdrawalSubmissionClientSelfTest
                     RequestMessage = request,
                     Content = JsonContent.Create(new
                     {
-                        results = new[] { new { doc_number = "cand-a" }, new { doc_number = "cand-b" } }
+                        results = new[] { new { number = "cand-a" }, new { number = "cand-b" } }
                     })
                 });
             }
@@ -469,7 +469,7 @@ internal static class WithdrawalSubmissionClientSelfTest
             CancellationToken ct)
         {
             Calls++;
-            if (request.RequestUri?.Host != "backend.example" ||
+            if (request.RequestUri?.Host != VelrinixServerAddresses.Primary.Host ||
                 request.Headers.Authorization?.Parameter != device.Encode() ||
                 request.Method != HttpMethod.Post ||
                 !request.Headers.Contains("X-VELRINIX-Request"))
@@ -686,19 +686,19 @@ internal static class WithdrawalSubmissionClientSelfTest
                     RequestMessage = request,
                     Content = JsonContent.Create(new
                     {
-                        results = new[]
+                        result = new[]
                         {
                             new
                             {
                                 inn = "6671000000",
                                 kpp = "667101001",
-                                fias_address_guid = fiasId,
-                                cis_type = Groups,
+                                fiasId = fiasId,
+                                productGroups = Groups,
                                 address = "Synthetic address"
                             }
                         },
-                        totalCount = 1,
-                        hasMoreRecords = false
+                        total = 1,
+                        nextPage = false
                     })
                 });
             }

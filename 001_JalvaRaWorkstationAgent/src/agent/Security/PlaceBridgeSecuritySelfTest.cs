@@ -47,12 +47,12 @@ internal static class PlaceBridgeSecuritySelfTest
                 File.WriteAllText(file, JsonSerializer.Serialize(new
                 {
                     schema,
-                    valid,
-                    deviceId = device,
-                    previousDeviceId = previous,
-                    queueName = "Synthetic labels",
-                    slotId = slot,
-                    dialogToken = dialog
+                    enabled = valid,
+                    owner = device,
+                    account = previous,
+                    printer = "Synthetic labels",
+                    warehouse = slot,
+                    documentPrinter = dialog
                 }));
                 LocalWorkplaceStatus.PrintAnchor? actual =
                     LocalWorkplaceStatus.ReadPrintAnchor(file);

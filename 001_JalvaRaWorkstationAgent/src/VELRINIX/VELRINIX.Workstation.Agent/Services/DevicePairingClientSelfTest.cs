@@ -74,11 +74,9 @@ internal static class DevicePairingClientSelfTest
                         TimeSpan.FromMilliseconds(5)));
                     requests++;
                 }
-#if WITHDRAWALS // comes back with the withdrawals issue
                 int withdrawalRequests = await WithdrawalSubmissionClientSelfTest
                     .RunAsync(client);
                 requests += withdrawalRequests;
-#endif
                 PairedDeviceToken protectedToken = ProtectedPairedDeviceReader.Read(directory, protector);
                 try
                 {

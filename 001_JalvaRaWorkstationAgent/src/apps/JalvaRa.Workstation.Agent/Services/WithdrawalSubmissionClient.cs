@@ -47,11 +47,11 @@ internal sealed partial class WithdrawalSubmissionClient(
             legalEntityId = authority.Proof.Binding.LegalEntityId,
             sessionId = authority.SessionId,
             certificateSha256 = authority.Proof.Binding.CertificateSha256,
-            expiresAtUtc = authority.ExpiresAtUtc
+            sessionExpiresAtUtc = authority.ExpiresAtUtc
         };
     }
 
-    internal async Task<object> PlacesAsync(CancellationToken ct)
+    internal async Task<object> PlacesAsync(CancellationToken ct = default)
     {
         RequireEnabled();
         if (!await gate.WaitAsync(0, ct))
@@ -118,7 +118,7 @@ internal sealed partial class WithdrawalSubmissionClient(
         }
     }
 
-    internal async Task RefreshReadbacksAsync(CancellationToken ct)
+    internal async Task RefreshReadbacksAsync(CancellationToken ct = default)
     {
         RequireEnabled();
         if (!await readGate.WaitAsync(0, ct))
@@ -139,8 +139,8 @@ internal sealed partial class WithdrawalSubmissionClient(
                 return;
             vault.RequireFreshAuthority(check.SessionId);
             var skip = deferred.Where(entry => entry.Value.At > now).OrderBy(entry => entry.Value.At).Select(entry => entry.Key).Take(100).ToArray();
-            using var pending = await Post("pending", new { skipAttemptIds = skip }, identity, 65536, ct);
-            var items = pending.RootElement.GetProperty("items");
+            using var pending = await Post("pending", new { skip }, identity, 65536, ct);
+            var items = pending.RootElement.GetProperty("receipts");
             if (items.GetArrayLength() > 100)
                 throw new JsonException();
             var listed = new HashSet<Guid>();
@@ -150,7 +150,7 @@ internal sealed partial class WithdrawalSubmissionClient(
             {
                 var document = item.GetProperty("documentId").GetGuid();
                 listed.Add(document);
-                var owner = item.GetProperty("ownerId").GetGuid();
+                var owner = item.GetProperty("legalEntityId").GetGuid();
                 var certificate = item.GetProperty("certificateSha256").GetString();
                 if (owner != binding.LegalEntityId || certificate != binding.CertificateSha256 || done >= ReadsPerTick || Deferred(document, now))
                 {
@@ -160,26 +160,26 @@ internal sealed partial class WithdrawalSubmissionClient(
                 if (!await ReadOneAsync(document, now, async () =>
                 {
                     using var received = await this.readback.ReadAsync(vault, check.SessionId, binding.TenantId, owner,
-                        item.GetProperty("externalDocumentId").GetString()!, ct, certificate);
+                        item.GetProperty("remoteDocumentId").GetString()!, ct, certificate);
                     using var posted = await Post("readback", new
                     {
-                        scopeId = item.GetProperty("scopeId").GetGuid(),
+                        scopeId = item.GetProperty("tenantId").GetGuid(),
                         documentId = document,
-                        attemptId = item.GetProperty("attemptId").GetGuid(),
+                        attemptId = item.GetProperty("receiptAttemptId").GetGuid(),
                         systemBody = Convert.ToBase64String(received.ForTrustedProcessing())
                     }, identity, 4096, ct);
                     return true;
                 }, ct)) return;
             }
             var reconciled = 0;
-            if (pending.RootElement.TryGetProperty("reconcile", out var reconcile)
+            if (pending.RootElement.TryGetProperty("continuations", out var reconcile)
                 && reconcile.ValueKind == JsonValueKind.Array && reconcile.GetArrayLength() <= 50)
             {
                 foreach (var item in reconcile.EnumerateArray())
                 {
                     var document = item.GetProperty("documentId").GetGuid();
                     listed.Add(document);
-                    var owner = item.GetProperty("ownerId").GetGuid();
+                    var owner = item.GetProperty("legalEntityId").GetGuid();
                     var certificate = item.GetProperty("certificateSha256").GetString()!;
                     if (owner != binding.LegalEntityId || certificate != binding.CertificateSha256
                         || reconciled >= 1 || Deferred(document, now))
@@ -212,7 +212,7 @@ internal sealed partial class WithdrawalSubmissionClient(
     private async Task<bool> ReconcileAsync(JsonElement item, JalvaRa.Shared.Devices.PairedDeviceToken identity,
         SessionAuthorityCheck check, Guid owner, string certificate, DateTimeOffset now, CancellationToken ct)
     {
-        var attemptStarted = item.GetProperty("startedAtUtc").GetDateTimeOffset();
+        var attemptStarted = item.GetProperty("updatedAtUtc").GetDateTimeOffset();
         var candidateEnd = attemptStarted.AddMinutes(30) < now.AddMinutes(1) ? attemptStarted.AddMinutes(30) : now.AddMinutes(1);
         List<string> numbers;
         using (var response = await readback.ListOwnDocumentsAsync(vault, check.SessionId, check.Proof.Binding.TenantId, owner, certificate,
@@ -226,10 +226,10 @@ internal sealed partial class WithdrawalSubmissionClient(
                 owner, number, ct, certificate);
             using var confirmed = await Post("reconcile", new
             {
-                scopeId = item.GetProperty("scopeId").GetGuid(),
+                scopeId = item.GetProperty("tenantId").GetGuid(),
                 documentId = item.GetProperty("documentId").GetGuid(),
-                attemptId = item.GetProperty("attemptId").GetGuid(),
-                number,
+                attemptId = item.GetProperty("receiptAttemptId").GetGuid(),
+                candidateDocumentId = number,
                 systemBody = Convert.ToBase64String(info.ForTrustedProcessing())
             }, identity, 4096, ct);
             if (confirmed.RootElement.TryGetProperty("matched", out var matched) && matched.ValueKind == JsonValueKind.True)
@@ -281,7 +281,7 @@ internal sealed partial class WithdrawalSubmissionClient(
                 documentId = outcome.Document,
                 attemptId = outcome.Attempt,
                 externalId = outcome.ExternalId,
-                code
+                safeCode = code
             };
             JsonDocument saved;
             try
@@ -295,7 +295,7 @@ internal sealed partial class WithdrawalSubmissionClient(
             }
             using (saved)
             {
-                if (saved.RootElement.GetProperty("recorded").ValueKind != JsonValueKind.True)
+                if (saved.RootElement.GetProperty("changed").ValueKind != JsonValueKind.True)
                     throw new JsonException();
                 lock (undelivered)
                     undelivered.Remove(outcome.Attempt);
@@ -432,7 +432,7 @@ internal sealed partial class WithdrawalSubmissionClient(
                 return "WITHDRAWAL_RESULT_REQUIRES_RECONCILIATION";
             using var document = JsonDocument.Parse(bytes.AsMemory(0, used));
             return document.RootElement.ValueKind == JsonValueKind.Object
-                && document.RootElement.TryGetProperty("code", out var code)
+                && document.RootElement.TryGetProperty("safeCode", out var code)
                 && code.ValueKind == JsonValueKind.String
                 ? code.GetString() switch
                 {
