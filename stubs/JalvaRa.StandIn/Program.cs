@@ -14,7 +14,10 @@ var velrinix = app.MapGroup("").RequireHost("primary.server.example");
 var pairing = new VelrinixPairing();
 pairing.Map(velrinix);
 new VelrinixWithdrawals(pairing).Map(velrinix);
-new TrueApiDocuments().Map(app.MapGroup("").RequireHost("markirovka.crpt.ru"));
+new VelrinixChzJobs(pairing).Map(velrinix);
+var trueApi = app.MapGroup("").RequireHost("markirovka.crpt.ru");
+new TrueApiDocuments().Map(trueApi);
+new TrueApiCises().Map(trueApi);
 
 // True API hosts (markirovka.crpt.ru, markirovka.sandbox.crptech.ru): endpoints come with the issues that call them.
 
