@@ -15,9 +15,13 @@ var pairing = new VelrinixPairing();
 pairing.Map(velrinix);
 new VelrinixWithdrawals(pairing).Map(velrinix);
 new VelrinixChzJobs(pairing).Map(velrinix);
+var chzFixture = new ChzCertificateFixture();
+new VelrinixChzAgent(pairing, chzFixture).Map(velrinix);
 var trueApi = app.MapGroup("").RequireHost("markirovka.crpt.ru");
 new TrueApiDocuments().Map(trueApi);
 new TrueApiCises().Map(trueApi);
+new TrueApiAuth(chzFixture).Map(trueApi);
+new TrueApiAuth(chzFixture).Map(app.MapGroup("").RequireHost("markirovka.sandbox.crptech.ru"));
 
 // True API hosts (markirovka.crpt.ru, markirovka.sandbox.crptech.ru): endpoints come with the issues that call them.
 

@@ -12,6 +12,7 @@ namespace JalvaRa.Workstation.Agent.Tests;
 internal sealed class AgentProcess : IAsyncDisposable
 {
     private readonly Process process;
+    private readonly StringBuilder output = new();
 
     private AgentProcess(Process process, string home, int port)
     {
@@ -26,6 +27,18 @@ internal sealed class AgentProcess : IAsyncDisposable
     internal HttpClient Client { get; }
 
     internal string Origin { get; }
+
+    // What the agent has logged so far.
+    internal string Output
+    {
+        get
+        {
+            lock (output)
+            {
+                return output.ToString();
+            }
+        }
+    }
 
     internal static async Task<AgentProcess> StartAsync(JsonObject? settings = null, string? home = null)
     {
@@ -50,8 +63,8 @@ internal sealed class AgentProcess : IAsyncDisposable
         start.Environment["XDG_DATA_HOME"] = home;
         start.Environment["HOME"] = home;
         var agent = new AgentProcess(Process.Start(start)!, home, port);
-        agent.process.OutputDataReceived += (_, _) => { };
-        agent.process.ErrorDataReceived += (_, _) => { };
+        agent.process.OutputDataReceived += (_, line) => { lock (agent.output) { agent.output.AppendLine(line.Data); } };
+        agent.process.ErrorDataReceived += (_, line) => { lock (agent.output) { agent.output.AppendLine(line.Data); } };
         agent.process.BeginOutputReadLine();
         agent.process.BeginErrorReadLine();
         for (var attempt = 0; attempt < 150; attempt++)

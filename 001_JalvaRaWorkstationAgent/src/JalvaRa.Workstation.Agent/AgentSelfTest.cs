@@ -25,6 +25,10 @@ internal static class AgentSelfTest
             ["devicePairingClient"] = async () => await DevicePairingClientSelfTest.RunAsync() is not null,
             ["trueApiDocumentSubmissionTransport"] = async () => await TrueApiDocumentSubmissionTransportSelfTest.RunAsync() > 0,
             ["chzWorkerRetry"] = () => Task.FromResult(ChzVerificationQueueWorker.RunChzRetrySelfTest()),
+            ["agentSignerAdmission"] = async () => await AgentSignerAdmissionSelfTest.RunAsync() > 0,
+            ["trueApiMchdTransport"] = async () => await TrueApiMchdTransportSelfTest.RunAsync() > 0,
+            ["sessionAuthority"] = async () => await SessionAuthoritySelfTest.RunAsync() > 0,
+            ["chzSandboxPilot"] = async () => await ChzSandboxPilotSelfTest.RunAsync() > 0,
             ["placeBridgeSecurity"] = async () => await Security.PlaceBridgeSecuritySelfTest.RunAsync() > 0,
         };
 

@@ -13,7 +13,9 @@ internal sealed record AgentSettings(
     string DeviceTokenFilePath = "",
     bool DevicePairingEnabled = true,
     bool PlaceDirectoryEnabled = false,
-    bool DocumentSubmissionEnabled = false)
+    bool DocumentSubmissionEnabled = false,
+    bool PolicyBootstrapEnabled = false,
+    bool TrueApiProductionEnabled = false)
 {
     internal static string Directory => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),

@@ -20,6 +20,13 @@ internal static partial class Program
             TimeProvider.System,
             services.GetRequiredService<ChzVerificationWorkerTelemetry>()));
         builder.Services.AddHostedService<ChzVerificationQueueWorker>();
+        builder.Services.AddSingleton<IScheduledChzAuthenticator, WindowsScheduledChzAuthenticator>();
+        builder.Services.AddSingleton<ScheduledChzRunner>();
+        builder.Services.AddHostedService(services => new ScheduledChzWorker(
+            services.GetRequiredService<ScheduledChzRunner>(),
+            services.GetRequiredService<DevicePairingClient>(),
+            CreateServerClient(settings),
+            services.GetRequiredService<ILogger<ScheduledChzWorker>>()));
     }
 
     static partial void MapChzVerification(WebApplication app)

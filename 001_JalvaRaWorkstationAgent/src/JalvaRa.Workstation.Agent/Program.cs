@@ -16,6 +16,7 @@ internal static partial class Program
         {
             return await AgentSelfTest.RunAsync();
         }
+        if (args is [ChzSandboxPilot.Command, ..]) return await ChzSandboxPilot.RunCommandAsync(args);
 
         Directory.CreateDirectory(AgentSettings.Directory);
         var migrated = VelrinixServerAddresses.MigrateSettingsFile(AgentSettings.FilePath);

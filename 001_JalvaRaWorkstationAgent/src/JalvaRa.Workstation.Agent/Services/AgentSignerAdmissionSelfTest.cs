@@ -40,7 +40,7 @@ internal static class AgentSignerAdmissionSelfTest
             var body = await request.Content!.ReadAsByteArrayAsync();
             using var document = JsonDocument.Parse(body);
             var root = document.RootElement;
-            Ok(request.RequestUri!.AbsoluteUri == "https://importer-backend.example/api/v1/chz-agent/signer-admission" &&
+            Ok(request.RequestUri!.AbsoluteUri == "https://primary.server.example/api/v1/chz-agent/signer-admission" &&
                 request.Method == HttpMethod.Post && request.Headers.Contains("X-VELRINIX-Request") &&
                 root.GetProperty("challenge").GetString() == "synthetic-challenge",
                 "signer_proof_exact_fixed_contract");
@@ -163,7 +163,7 @@ internal static class AgentSignerAdmissionSelfTest
                     binding.OrganisationInn,
                     [binding.CertificateSha256])]),
                 "synthetic-station",
-                restorePlacement: false);
+                preserveActiveSession: false);
             state.SelectCertificate(new SelectCertificateRequest(
                 CertificateSelectSchema,
                 binding.TenantId,
@@ -207,14 +207,14 @@ internal static class AgentSignerAdmissionSelfTest
                 {
                     Content = JsonContent.Create(new
                     {
-                        Items = new[]
+                        Results = new[]
                         {
                             new
                             {
-                                ExpectedOrgInn = binding.OrganisationInn,
+                                OrganisationInn = binding.OrganisationInn,
                                 Status = status,
-                                ValidFromUtc = "2026-09-01T00:00:00.000Z",
-                                ValidToUtc = "2026-10-01T00:00:00.000Z"
+                                StartDate = "2026-09-01T00:00:00.000Z",
+                                EndDate = "2026-10-01T00:00:00.000Z"
                             }
                         }
                     })
@@ -279,7 +279,7 @@ internal static class AgentSignerAdmissionSelfTest
         // and the session is no longer retained.
         var refreshingAgent = new AgentStateMachine(clock, 1L, 540);
         refreshingAgent.ApplyTrustedPolicy(
-            TrustedPolicy(10, [binding.CertificateSha256]), "synthetic-station", restorePlacement: false);
+            TrustedPolicy(10, [binding.CertificateSha256]), "synthetic-station", preserveActiveSession: false);
         refreshingAgent.SelectCertificate(new SelectCertificateRequest(
             CertificateSelectSchema,
             binding.TenantId,
@@ -304,7 +304,7 @@ internal static class AgentSignerAdmissionSelfTest
                 11,
                 [binding.CertificateSha256, new string('b', 64)]),
                 "synthetic-station",
-                restorePlacement: true);
+                preserveActiveSession: true);
         Ok(refreshingAgent.GetProductionSessionBinding().SessionId == refreshedSession.SessionId &&
             refreshVault.GetSnapshot().SessionId == refreshedSession.SessionId,
             "on_demand_policy_refresh_keeps_valid_active_session");
@@ -322,7 +322,7 @@ internal static class AgentSignerAdmissionSelfTest
             refreshingAgent.ApplyTrustedPolicy(
                 TrustedPolicy(12, [new string('b', 64)]),
                 "synthetic-station",
-                restorePlacement: true);
+                preserveActiveSession: true);
         }
         catch (AgentStateException)
         {
@@ -335,7 +335,7 @@ internal static class AgentSignerAdmissionSelfTest
         // signer-backed admission, and only once.
         using var restartedAgent = new AgentStateMachine(clock, 1L, 540);
         restartedAgent.ApplyTrustedPolicy(
-            TrustedPolicy(10, [binding.CertificateSha256]), "synthetic-station", restorePlacement: false);
+            TrustedPolicy(10, [binding.CertificateSha256]), "synthetic-station", preserveActiveSession: false);
         using var restartedVault = new TrueApiSessionVault(clock);
         var scheduledAuthentication = new Authentication(clock);
         var scheduledExchange = new Admission(clock);
@@ -487,8 +487,8 @@ internal static class AgentSignerAdmissionSelfTest
                 new SensitiveTrueApiToken(
                     Encoding.ASCII.GetBytes("aaaaaaaa-bbbb-4ccc-8ddd-eeeeeeeeeeee"),
                     clock.GetUtcNow().AddHours(9)),
-                StandardHeaderAuthUsed: false,
-                SdkCompatibilityFallback: true,
+                false,
+                true,
                 "AUTH_SUCCEEDED"));
         }
     }

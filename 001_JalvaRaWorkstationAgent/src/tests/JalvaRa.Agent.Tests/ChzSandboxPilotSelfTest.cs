@@ -53,7 +53,7 @@ internal static class ChzSandboxPilotSelfTest
 				return new HttpResponseMessage(HttpStatusCode.OK){Content=JsonContent.Create(new {uuid=Guid.NewGuid(),data})};
 			}
 			RequireEndpoint(request,HttpMethod.Post,"auth/simpleSignIn");
-			return new HttpResponseMessage(HttpStatusCode.OK){Content=JsonContent.Create(new {token,expiry=Format(now.AddHours(1))})};
+			return new HttpResponseMessage(HttpStatusCode.OK){Content=JsonContent.Create(new {uuidToken=token,expireDate=Format(now.AddHours(1))})};
 		});
 		async Task CheckCase(
 			string otherToken,
@@ -72,14 +72,14 @@ internal static class ChzSandboxPilotSelfTest
 					var active=firstStillActive || observedReads.Count!=3;
 					return new HttpResponseMessage(HttpStatusCode.OK){Content=JsonContent.Create(new
 					{
-						identifications=new[]
+						results=new[]
 						{
 							new
 							{
-								orgInn="6671000000",
+								organisationInn="6671000000",
 								status=active ? "ACTIVE" : "REVOKED",
-								startedAt=Format(now.AddDays(-1)),
-								endedAt=Format(now.AddHours(2))
+								startDate=Format(now.AddDays(-1)),
+								endDate=Format(now.AddHours(2))
 							}
 						}
 					})};

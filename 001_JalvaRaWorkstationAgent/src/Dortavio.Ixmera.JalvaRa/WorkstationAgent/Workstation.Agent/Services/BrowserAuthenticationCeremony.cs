@@ -194,7 +194,7 @@ internal sealed class BrowserAuthenticationCeremony : IDisposable
                     var scheduled = ceremony.Scheduled;
                     if (scheduled is not null)
                     {
-                        if (signer.ScheduleValidUntilUtc is not { } revalidUntil || revalidUntil <= scheduled.EndUtc)
+                        if (signer.ScheduleValidUntilUtc is not { } revalidUntil || revalidUntil > scheduled.EndUtc)
                             throw new AgentStateException("CHZ_SCHEDULE_ACCESS_DENIED", StatusCodes.Status403Forbidden, false, false, 0);
                         scheduled = scheduled with { ValidUntilUtc = revalidUntil };
                     }
