@@ -20,7 +20,7 @@ public sealed class ChzSignInTests
     private static string Sha256(string text) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
     // Pairs an agent, then restarts it with the policy bootstrap on; returns it once its signed policy is applied.
-    private static async Task<AgentProcess> PairedWithPolicyAsync(bool trueApi)
+    private static async Task<AgentProcess> PairedWithPolicyAsync(bool trueApi, JsonObject? settings = null)
     {
         string home;
         await using (var first = await AgentProcess.StartAsync())
@@ -29,8 +29,10 @@ public sealed class ChzSignInTests
             await StandIn.PairAsync(first);
         }
 
-        var agent = await AgentProcess.StartAsync(
-            new JsonObject { ["policyBootstrapEnabled"] = true, ["trueApiProductionEnabled"] = trueApi }, home);
+        settings ??= [];
+        settings["policyBootstrapEnabled"] = true;
+        settings["trueApiProductionEnabled"] = trueApi;
+        var agent = await AgentProcess.StartAsync(settings, home);
         for (var attempt = 0; attempt < 50 && (string?)(await agent.GetAsync("/v1/state"))["phase"] != "TenantSelected"; attempt++)
         {
             await Task.Delay(200);
@@ -70,15 +72,30 @@ public sealed class ChzSignInTests
     }
 
     // As the page does: the first organization, then its sign-in context.
-    private static async Task<JsonNode> ContextAsync(AgentProcess agent)
+    private static async Task<JsonNode> ContextAsync(AgentProcess agent) => (await OrganizationAndContextAsync(agent)).Context;
+
+    private static async Task<(JsonNode Organization, JsonNode Context)> OrganizationAndContextAsync(AgentProcess agent)
     {
         var organization = (await agent.PostAsync("/v1/chz/browser-auth/organizations", "{}")).Body!["organizations"]![0]!;
-        return (await agent.PostAsync("/v1/chz/browser-auth/context", new
+        return (organization, (await agent.PostAsync("/v1/chz/browser-auth/context", new
         {
             schema = "velrinix.workstation-agent.chz.browser-auth.context-request.v1",
             tenantId = (Guid)organization["tenantId"]!,
             legalEntityId = (Guid)organization["legalEntityId"]!,
-        })).Body!;
+        })).Body!);
+    }
+
+    // A paired agent signed in through the stand-ins with a production ЧЗ session; returns it and its organization.
+    internal static async Task<(AgentProcess Agent, JsonNode Organization)> SignedInAsync(JsonObject? settings = null)
+    {
+        var agent = await PairedWithPolicyAsync(trueApi: true, settings);
+        var (organization, context) = await OrganizationAndContextAsync(agent);
+        // The fixture's second certificate is a representative's: sign-in also checks its МЧД.
+        var certificate = (string)context["allowedCertificateSha256"]![1]!;
+        var grant = (string)(await StandIn.AdminAsync("chz/login-grants", new { }))!["workstationLoginGrant"]!;
+        var completed = await SignInAsync(agent, context, certificate, grant);
+        Assert.Equal((HttpStatusCode.OK, "AUTH_SUCCEEDED"), (completed.Status, (string?)completed.Body!["resultCode"]));
+        return (agent, organization);
     }
 
     [Fact]
@@ -92,17 +109,13 @@ public sealed class ChzSignInTests
     [Fact]
     public async Task SignInThroughTheStandInsActivatesAProductionSession()
     {
-        await using var agent = await PairedWithPolicyAsync(trueApi: true);
-        var context = await ContextAsync(agent);
-        // The fixture's second certificate is a representative's: sign-in also checks its МЧД.
-        var certificate = (string)context["allowedCertificateSha256"]![1]!;
-        var grant = (string)(await StandIn.AdminAsync("chz/login-grants", new { }))!["workstationLoginGrant"]!;
-
-        var completed = await SignInAsync(agent, context, certificate, grant);
-        Assert.Equal((HttpStatusCode.OK, "AUTH_SUCCEEDED"), (completed.Status, (string?)completed.Body!["resultCode"]));
-        Assert.Equal(3, (int)completed.Body["upstreamRequestsSent"]!);
-        var state = await agent.GetAsync("/v1/state");
-        Assert.Equal(("SessionActive", true), ((string?)state["phase"], (bool)state["productionEnabled"]!));
+        var (agent, _) = await SignedInAsync();
+        await using (agent)
+        {
+            var state = await agent.GetAsync("/v1/state");
+            Assert.Equal(("SessionActive", true), ((string?)state["phase"], (bool)state["productionEnabled"]!));
+            Assert.True((bool)(await agent.GetAsync("/v1/health"))["trueApiTokenPresent"]!);
+        }
     }
 
     [Fact]

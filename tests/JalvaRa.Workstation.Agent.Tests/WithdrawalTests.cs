@@ -6,8 +6,6 @@ namespace JalvaRa.Workstation.Agent.Tests;
 
 public sealed class WithdrawalTests
 {
-    private const string SignInHelperPending = "needs the ЧЗ sign-in test helper (SignInAsync below)";
-
     private static JsonObject Enabled() => new() { ["placeDirectoryEnabled"] = true, ["documentSubmissionEnabled"] = true };
 
     [Fact]
@@ -22,12 +20,12 @@ public sealed class WithdrawalTests
         }
     }
 
-    [Fact(Skip = SignInHelperPending)]
+    [Fact]
     public async Task PlacesAndAWithdrawalSubmittedRefusedAndReadBack()
     {
-        await using var agent = await AgentProcess.StartAsync(Enabled());
-        var organizationId = await StandIn.PairAsync(agent);
-        var inn = await SignInAsync(agent, organizationId);
+        var (agent, organization) = await ChzSignInTests.SignedInAsync(Enabled());
+        await using var _ = agent;
+        var inn = (string)organization["inn"]!;
         var context = (await agent.PostAsync("/v1/withdrawals/context", "{}")).Body!;
 
         var fiasId = Guid.NewGuid();
@@ -58,8 +56,4 @@ public sealed class WithdrawalTests
         }
         Assert.Equal("accepted", state);
     }
-
-    // The ЧЗ sign-in through the agent and the stand-ins, for the organization the agent is paired with; returns its INN.
-    private static Task<string> SignInAsync(AgentProcess agent, Guid organizationId) =>
-        throw new NotSupportedException(SignInHelperPending);
 }
