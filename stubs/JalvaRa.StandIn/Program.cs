@@ -1,4 +1,4 @@
-// Stand-in for the VELRINIX backend (https://primary.server.example/) and, later, the True API
+// Stand-in for the VELRINIX backend (https://primary.server.example/) and the True API
 // (https://markirovka.crpt.ru/, https://markirovka.sandbox.crptech.ru/): neither can be reached here.
 // One process, routed by the Host header, on https://127.0.0.1:443; the names reach it through /etc/hosts.
 // The certificate comes from Kestrel's own settings, which stubs/with-stand-ins.sh passes as
@@ -18,11 +18,10 @@ new VelrinixChzJobs(pairing).Map(velrinix);
 var chzFixture = new ChzCertificateFixture();
 new VelrinixChzAgent(pairing, chzFixture).Map(velrinix);
 var trueApi = app.MapGroup("").RequireHost("markirovka.crpt.ru");
+var trueApiAuth = new TrueApiAuth(chzFixture);
+trueApiAuth.Map(trueApi);
 new TrueApiDocuments().Map(trueApi);
-new TrueApiCises().Map(trueApi);
-new TrueApiAuth(chzFixture).Map(trueApi);
+new TrueApiCises(trueApiAuth).Map(trueApi);
 new TrueApiAuth(chzFixture).Map(app.MapGroup("").RequireHost("markirovka.sandbox.crptech.ru"));
-
-// True API hosts (markirovka.crpt.ru, markirovka.sandbox.crptech.ru): endpoints come with the issues that call them.
 
 app.Run();

@@ -46,6 +46,11 @@ internal sealed class TrueApiAuth(ChzCertificateFixture fixture)
         return Results.Json(new { uuidToken = token, expireDate = expires.UtcDateTime.ToString(DateFormat, System.Globalization.CultureInfo.InvariantCulture) });
     }
 
+    // Whether the request carries a live token that this stand-in issued.
+    internal bool Issued(HttpRequest http) =>
+        http.Headers.Authorization.ToString() is { } authorization && authorization.StartsWith("Bearer ", StringComparison.Ordinal) &&
+        tokens.TryGetValue(authorization["Bearer ".Length..], out var session) && session.ExpiresAt >= DateTimeOffset.UtcNow;
+
     // Bearer token; { organisationInn: number, onlyActive } -> { results: [{ organisationInn, status, startDate, endDate }] }
     private IResult Search(HttpRequest http, JsonElement body)
     {

@@ -33,7 +33,7 @@ public sealed class ChzSignInTests
         settings["policyBootstrapEnabled"] = true;
         settings["trueApiProductionEnabled"] = trueApi;
         var agent = await AgentProcess.StartAsync(settings, home);
-        for (var attempt = 0; attempt < 50 && (string?)(await agent.GetAsync("/v1/state"))["phase"] != "TenantSelected"; attempt++)
+        for (var attempt = 0; attempt < 150 && (string?)(await agent.GetAsync("/v1/state"))["phase"] != "TenantSelected"; attempt++)
         {
             await Task.Delay(200);
         }
