@@ -7,6 +7,7 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
+using static JalvaRa.StandIn.Body;
 
 namespace JalvaRa.StandIn;
 
@@ -75,8 +76,4 @@ internal sealed class TrueApiAuth(ChzCertificateFixture fixture)
     }
 
     private static IResult Error(int status, string message) => Results.Json(new { error_message = message }, statusCode: status);
-
-    private static string? Text(JsonElement body, string name) =>
-        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out JsonElement value) &&
-        value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 }

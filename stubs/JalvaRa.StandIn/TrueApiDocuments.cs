@@ -7,6 +7,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Text.Json;
+using static JalvaRa.StandIn.Body;
 
 namespace JalvaRa.StandIn;
 
@@ -100,8 +101,4 @@ internal sealed class TrueApiDocuments
     private static string? Owner(HttpRequest http) =>
         http.Headers.Authorization.ToString() is { Length: > 7 } value && value.StartsWith("Bearer ", StringComparison.Ordinal)
             ? Convert.ToHexString(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(value[7..]))) : null;
-
-    private static string? Text(JsonElement body, string name) =>
-        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out JsonElement value) &&
-        value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 }

@@ -10,6 +10,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using static JalvaRa.StandIn.Body;
 
 namespace JalvaRa.StandIn;
 
@@ -108,10 +109,4 @@ internal sealed class VelrinixChzAgent(VelrinixPairing pairing, ChzCertificateFi
     private static string? Bearer(HttpRequest http) =>
         http.Headers.Authorization.ToString() is { Length: > 7 } value && value.StartsWith("Bearer ", StringComparison.Ordinal)
             ? value["Bearer ".Length..] : null;
-
-    private static IResult Error(int status, string code) => Results.Json(new { code }, statusCode: status);
-
-    private static string? Text(JsonElement body, string name) =>
-        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out JsonElement value) &&
-        value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 }

@@ -4,6 +4,7 @@
 // A queued code is leased to the workstation that claims it for its legal entity, and the lease's completion is recorded.
 using System.Collections.Concurrent;
 using System.Text.Json;
+using static JalvaRa.StandIn.Body;
 
 namespace JalvaRa.StandIn;
 
@@ -129,10 +130,4 @@ internal sealed class VelrinixChzJobs(VelrinixPairing pairing)
             shift.LegalEntityId, shift.Revision, shift.CertificateSha256, shift.StartUtc, shift.EndUtc, validUntilUtc = until
         }, JsonSerializerOptions.Web);
     }
-
-    private static IResult Error(int status, string code) => Results.Json(new { code }, statusCode: status);
-
-    private static string? Text(JsonElement body, string name) =>
-        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out JsonElement value) &&
-        value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 }

@@ -6,6 +6,7 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
+using static JalvaRa.StandIn.Body;
 
 namespace JalvaRa.StandIn;
 
@@ -124,12 +125,6 @@ internal sealed class VelrinixPairing
         organizationId = request.OrganizationId,
         capabilities = request.GrantedCapabilities
     });
-
-    private static IResult Error(int status, string code) => Results.Json(new { code }, statusCode: status);
-
-    private static string? Text(JsonElement body, string name) =>
-        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out JsonElement value) &&
-        value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
     private static int? Int(JsonElement body, string name) =>
         body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out JsonElement value) &&

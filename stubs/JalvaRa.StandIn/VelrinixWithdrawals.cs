@@ -10,6 +10,7 @@ using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using static JalvaRa.StandIn.Body;
 
 namespace JalvaRa.StandIn;
 
@@ -289,8 +290,4 @@ internal sealed class VelrinixWithdrawals(VelrinixPairing pairing)
     }
 
     private static IResult Error(int status, string safeCode) => Results.Json(new { safeCode }, statusCode: status);
-
-    private static string? Text(JsonElement body, string name) =>
-        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out JsonElement value) &&
-        value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 }

@@ -10,7 +10,6 @@ public sealed class PrintingTests
     [Fact]
     public async Task LabelLeaseIsPrintedByTheLabelPrinterAndCompleted()
     {
-        Cups.Ready();
         using var identity = Agent.Identity();
         var lease = new PairedPrintLease("jalvara.paired-print-lease.v1", binding.Owner, binding.Account,
             Guid.NewGuid(), Guid.NewGuid(), identity.WorkstationId, binding.Printer, "order-1042", "png",
@@ -28,7 +27,6 @@ public sealed class PrintingTests
     [Fact]
     public async Task A4DocumentLeaseIsPrintedByTheDocumentPrinterAndCompleted()
     {
-        Cups.Ready();
         using var identity = Agent.Identity();
         var lease = new PairedDocumentLease("jalvara.paired-document-lease.v1", binding.Owner, binding.Account,
             binding.Warehouse, Guid.NewGuid(), Guid.NewGuid(), identity.WorkstationId, "cdek_waybill", "mokka-1042",

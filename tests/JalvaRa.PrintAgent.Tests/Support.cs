@@ -37,17 +37,10 @@ internal static class Agent
     }
 }
 
-/// <summary>The CUPS PDF printer standing in for the label and A4 printers (cups-pdf-printer.sh).</summary>
+/// <summary>The CUPS PDF printer standing in for the label and A4 printers (set up by stubs/with-stand-ins.sh).</summary>
 internal static class Cups
 {
     internal const string Printer = "JalvaRa-PDF";
-
-    internal static void Ready()
-    {
-        using var process = Process.Start("bash", Path.Combine(AppContext.BaseDirectory, "cups-pdf-printer.sh"));
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
-    }
 
     /// <summary>Waits for the PDF that cups-pdf writes for the next job printed after <paramref name="since"/>.</summary>
     internal static FileInfo AwaitPdf(DateTime since)

@@ -72,8 +72,6 @@ public sealed class ChzSignInTests
     }
 
     // As the page does: the first organization, then its sign-in context.
-    private static async Task<JsonNode> ContextAsync(AgentProcess agent) => (await OrganizationAndContextAsync(agent)).Context;
-
     private static async Task<(JsonNode Organization, JsonNode Context)> OrganizationAndContextAsync(AgentProcess agent)
     {
         var organization = (await agent.PostAsync("/v1/chz/browser-auth/organizations", "{}")).Body!["organizations"]![0]!;
@@ -123,7 +121,7 @@ public sealed class ChzSignInTests
     {
         await using var agent = await AgentProcess.StartAsync();
         Assert.Equal(HttpStatusCode.OK, (await agent.PostAsync("/v1/policy/apply", LocalSessionApiTests.MockPolicy())).Status);
-        var context = await ContextAsync(agent);
+        var (_, context) = await OrganizationAndContextAsync(agent);
         var certificate = (string)context["allowedCertificateSha256"]![0]!;
 
         var wrong = await SignInAsync(agent, context, certificate, null, wrongDigest: true);

@@ -9,7 +9,7 @@ namespace JalvaRa.Workstation.Agent.Services;
 // the organisation's own documents in a time window (doc/list) and one document's info.
 internal sealed class TrueApiDocumentReadbackTransport : IDisposable
 {
-    private static readonly Uri BaseAddress = new("https://markirovka.crpt.ru/api/v3/true-api/", UriKind.Absolute);
+    private static readonly Uri BaseAddress = TrueApiVerificationTransportOptions.ProductionBaseAddress;
     private const int MaximumResponseBytes = 2 * 1024 * 1024;
     private readonly HttpClient client;
     private readonly bool enabled;

@@ -11,7 +11,7 @@ namespace JalvaRa.Workstation.Agent.Services;
 
 internal sealed partial class TrueApiDocumentSubmissionTransport
 {
-    private static readonly Uri CreateAddress=new("https://markirovka.crpt.ru/api/v3/true-api/lk/documents/create?pg=lp");
+    private static readonly Uri CreateAddress=new(TrueApiVerificationTransportOptions.ProductionBaseAddress,"lk/documents/create?pg=lp");
 
     // One POST of the signed envelope, never repeated: every failure after sending is an observation, not a retry.
     internal async Task<DocumentSubmissionObservation> SubmitOnceAsync(TrueApiSessionVault vault,Guid sessionId,
