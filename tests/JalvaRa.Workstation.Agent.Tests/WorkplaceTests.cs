@@ -43,12 +43,18 @@ public sealed class WorkplaceTests
     }
 
     [Fact]
-    public async Task AForeignOrganizationIsRefused()
+    public async Task AnUnpairedAgentAndAForeignOrganizationAreRefused()
     {
         await using var agent = await AgentProcess.StartAsync();
-        await StandIn.PairAsync(agent);
+        var routes = new[] { "status", "binding", "confirm", "wake-print" };
+        foreach (var route in routes)
+        {
+            var unpaired = await agent.PostAsync("/v1/workplace/" + route, new { organizationId = Guid.NewGuid() });
+            Assert.Equal((HttpStatusCode.Conflict, "DEVICE_NOT_PAIRED"), (unpaired.Status, (string?)unpaired.Body!["code"]));
+        }
 
-        foreach (var route in new[] { "status", "binding", "confirm", "wake-print" })
+        await StandIn.PairAsync(agent);
+        foreach (var route in routes)
         {
             var refused = await agent.PostAsync("/v1/workplace/" + route, new { organizationId = Guid.NewGuid() });
             Assert.Equal((HttpStatusCode.Forbidden, "WORKPLACE_ORGANIZATION_MISMATCH"),

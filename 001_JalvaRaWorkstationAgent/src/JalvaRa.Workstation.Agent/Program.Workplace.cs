@@ -48,13 +48,26 @@ internal static partial class Program
             }
         });
         app.MapPost("/v1/workplace/wake-print", (PrintQueueWakeup.Request request, DevicePairingClient pairing) =>
-            PrintQueueWakeup.Signal(pairing, request.OrganizationId));
+        {
+            PairedWorkplace(pairing, request.OrganizationId, true).Dispose();
+            return PrintQueueWakeup.Signal(pairing, request.OrganizationId);
+        });
     }
 
-    // The paired identity, refusing another organization as PrintQueueWakeup.Signal does.
+    // The paired identity, refusing an unpaired agent as the device-pairing routes do
+    // and another organization as PrintQueueWakeup.Signal does.
     private static PairedDeviceToken PairedWorkplace(DevicePairingClient pairing, Guid organization, bool anyOrganization = false)
     {
-        var token = pairing.ReadTransportIdentity();
+        PairedDeviceToken token;
+        try
+        {
+            token = pairing.ReadTransportIdentity();
+        }
+        catch (PolicyBootstrapException error)
+        {
+            throw new AgentStateException(error.Code, 409);
+        }
+
         if (!anyOrganization && token.OrganizationId != organization)
         {
             token.Dispose();

@@ -247,7 +247,7 @@ internal sealed class LoopbackSecurityMiddleware(RequestDelegate next, LoopbackS
         {
             response.Headers.Remove("X-Frame-Options");
             response.Headers["Content-Security-Policy"] =
-                "default-src 'none'; script-src 'self'; style-src 'self'; connect-src 'self'; frame-ancestors " +
+                "default-src 'none'; script-src 'self'; style-src 'self'; connect-src 'self'; img-src 'self'; frame-ancestors " +
                 VelrinixServerAddresses.FrameAncestors +
                 "; base-uri 'none'; form-action 'none'; object-src 'none'";
         }
