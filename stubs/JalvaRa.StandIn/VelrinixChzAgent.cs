@@ -1,7 +1,8 @@
 // Stand-in for the VELRINIX backend's ЧЗ agent endpoints (https://primary.server.example/): the signed workstation
 // policy (/api/v1/devices/chz/policy for a paired device, /api/v1/chz-agent/policy for a device-token file), signer
 // admission (/api/v1/devices/chz/signer-admission, /api/v1/chz-agent/signer-admission), and the portal that hands
-// a workstation login grant to the framed /chz-auth/ page (/admin/chz/login-grants).
+// a workstation login grant to the framed /chz-auth/ page (/admin/chz/login-grants); /admin/chz/policy/cut-off makes the
+// next policy answer for one organization's device break off in the middle of its body, as a reset connection does.
 // The policy allows the fixture's organisation and certificates (ChzCertificateFixture); its tenant is the paired
 // device's organization, or the fixture's tenant for a device-token file. The envelope is signed with HMAC-SHA256
 // keyed by the caller's bearer token. Admission checks that the signature covers the challenge by an allowed
@@ -18,13 +19,14 @@ internal sealed class VelrinixChzAgent(VelrinixPairing pairing, ChzCertificateFi
 {
     private readonly ConcurrentDictionary<string, DateTimeOffset> grants = new();
     private readonly ConcurrentDictionary<string, string> tickets = new();
+    private readonly ConcurrentDictionary<Guid, byte> cutOff = new();
 
     internal void Map(RouteGroupBuilder velrinix)
     {
         velrinix.MapPost("/api/v1/devices/chz/policy", (HttpRequest http, JsonElement body) =>
             pairing.Device(http) is { } device
                 ? Text(body, "workstationId") == $"paired-{device.DeviceId:N}"
-                    ? Policy(http, body, device.OrganizationId)
+                    ? cutOff.TryRemove(device.OrganizationId, out _) ? new CutOffResult() : Policy(http, body, device.OrganizationId)
                     : Error(403, "WORKSTATION_MISMATCH")
                 : Error(401, "DEVICE_NOT_PAIRED"));
         velrinix.MapPost("/api/v1/chz-agent/policy", (HttpRequest http, JsonElement body) =>
@@ -33,6 +35,10 @@ internal sealed class VelrinixChzAgent(VelrinixPairing pairing, ChzCertificateFi
             pairing.Device(http) is { } device ? Admission(body, device.OrganizationId) : Error(401, "DEVICE_NOT_PAIRED"));
         velrinix.MapPost("/api/v1/chz-agent/signer-admission", (HttpRequest http, JsonElement body) =>
             Bearer(http) is not null ? Admission(body, fixture.Organization.TenantId) : Error(401, "CHZ_AGENT_UNAUTHORIZED"));
+        // { organizationId }: the next policy answer for that organization's device stops in the middle of its body.
+        velrinix.MapPost("/admin/chz/policy/cut-off", (JsonElement body) =>
+            Guid.TryParse(Text(body, "organizationId"), out Guid organization) && cutOff.TryAdd(organization, 0)
+                ? Results.NoContent() : Error(400, "ORGANIZATION_INVALID"));
         velrinix.MapPost("/admin/chz/login-grants", () =>
         {
             string grant = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
@@ -104,6 +110,18 @@ internal sealed class VelrinixChzAgent(VelrinixPairing pairing, ChzCertificateFi
             signerRecheckTicket = ticket,
             scheduleValidUntilUtc = scheduled ? now.AddSeconds(20) : (DateTimeOffset?)null
         }, JsonSerializerOptions.Web);
+    }
+
+    // Headers and the start of a JSON body, then the connection is reset.
+    private sealed class CutOffResult : IResult
+    {
+        public async Task ExecuteAsync(HttpContext http)
+        {
+            http.Response.ContentType = "application/json";
+            await http.Response.WriteAsync("{\"schema\":");
+            await http.Response.Body.FlushAsync();
+            http.Abort();
+        }
     }
 
     private static string? Bearer(HttpRequest http) =>

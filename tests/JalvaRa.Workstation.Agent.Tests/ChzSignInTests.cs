@@ -105,11 +105,36 @@ public sealed class ChzSignInTests
     }
 
     [Fact]
+    public async Task APolicyAnswerCutOffMidBodyIsLoggedAndTheAgentKeepsRunning()
+    {
+        string home;
+        Guid organizationId;
+        await using (var first = await AgentProcess.StartAsync())
+        {
+            home = first.Home;
+            organizationId = await StandIn.PairAsync(first);
+        }
+
+        await StandIn.AdminAsync("chz/policy/cut-off", new { organizationId });
+        await using var agent = await AgentProcess.StartAsync(new JsonObject { ["policyBootstrapEnabled"] = true }, home);
+        for (var attempt = 0; attempt < 100 && !agent.Output.Contains("SIGNED_POLICY_SERVER_UNAVAILABLE"); attempt++)
+        {
+            await Task.Delay(200);
+        }
+
+        Assert.Contains("SIGNED_POLICY_SERVER_UNAVAILABLE", agent.Output);
+        Assert.Equal("mock-only", (string?)(await agent.GetAsync("/v1/health"))["runtimeMode"]);
+    }
+
+    [Fact]
     public async Task SignInThroughTheStandInsActivatesAProductionSession()
     {
         var (agent, _) = await SignedInAsync();
         await using (agent)
         {
+            // The page may load the CryptoPro extensions' scripts.
+            using var page = await agent.Client.GetAsync("chz-auth/");
+            Assert.Contains("chrome-extension://", page.Headers.GetValues("Content-Security-Policy").Single());
             var state = await agent.GetAsync("/v1/state");
             Assert.Equal(("SessionActive", true), ((string?)state["phase"], (bool)state["productionEnabled"]!));
             Assert.True((bool)(await agent.GetAsync("/v1/health"))["trueApiTokenPresent"]!);

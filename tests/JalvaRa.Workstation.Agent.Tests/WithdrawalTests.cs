@@ -13,6 +13,8 @@ public sealed class WithdrawalTests
     {
         await using var agent = await AgentProcess.StartAsync(Enabled());
         await StandIn.PairAsync(agent);
+        using var page = await agent.Client.GetAsync("withdrawals/");
+        Assert.Contains("chrome-extension://", page.Headers.GetValues("Content-Security-Policy").Single());
         foreach (var path in new[] { "/v1/withdrawals/context", "/v1/withdrawals/places", "/v1/places/context", "/v1/places/directory" })
         {
             var refused = await agent.PostAsync(path, "{}");

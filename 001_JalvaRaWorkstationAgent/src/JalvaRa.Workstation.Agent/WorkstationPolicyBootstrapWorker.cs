@@ -96,8 +96,10 @@ internal sealed partial class WorkstationPolicyBootstrapWorker(
                 if (response.StatusCode != HttpStatusCode.OK || response.RequestMessage?.RequestUri != endpoint ||
                     response.Content.Headers.ContentType?.MediaType != "application/json")
                     throw new PolicyBootstrapException("SIGNED_POLICY_SERVER_REJECTED");
-                responseBody = await ReadBoundedAsync(
-                    response.Content, MaximumEnvelopeBytes, cancellationToken);
+                try { responseBody = await ReadBoundedAsync(
+                    response.Content, MaximumEnvelopeBytes, cancellationToken); }
+                catch (Exception ex) when (ex is HttpRequestException or IOException or TaskCanceledException)
+                { throw new PolicyBootstrapException("SIGNED_POLICY_SERVER_UNAVAILABLE"); }
                 TrustedApplyPolicyRequest policy;
                 try
                 {

@@ -36,7 +36,7 @@ internal static class ChzSandboxPilotSelfTest
 			!ChzSandboxPilot.IsValidInput(new string('a',64),"extra-options"),
 			"input_contract");
 
-		static string Format(DateTimeOffset value)=>value.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+		static string Format(DateTimeOffset value)=>value.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'",System.Globalization.CultureInfo.InvariantCulture);
 		static void RequireEndpoint(HttpRequestMessage request,HttpMethod method,string relative)
 		{
 			var expected=new Uri("https://markirovka.sandbox.crptech.ru/api/v3/true-api/"+relative);

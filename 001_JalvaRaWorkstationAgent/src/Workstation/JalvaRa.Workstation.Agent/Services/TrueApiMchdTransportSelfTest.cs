@@ -178,7 +178,7 @@ internal static class TrueApiMchdTransportSelfTest
         {if(!passed)throw new InvalidOperationException("MCHD_SELF_TEST_FAILED: "+name);count++;}
         TrueApiAuthenticationResult Authentication(DateTimeOffset? expiry=null)=>new(new SensitiveTrueApiToken(Encoding.ASCII.GetBytes("aaaaaaaa-bbbb-4ccc-8ddd-eeeeeeeeeeee"),expiry??now.AddHours(1)),false,true,"AUTH_SUCCEEDED");
         string Data(string status="ACTIVE",string organization="6671000000",DateTimeOffset? start=null,DateTimeOffset? end=null)=>
-            JsonSerializer.Serialize(new{organisationInn=organization,status,startDate=(start??now.AddDays(-1)).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),endDate=(end??now.AddHours(1)).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'")});
+            JsonSerializer.Serialize(new{organisationInn=organization,status,startDate=(start??now.AddDays(-1)).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'",System.Globalization.CultureInfo.InvariantCulture),endDate=(end??now.AddHours(1)).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'",System.Globalization.CultureInfo.InvariantCulture)});
         TrueApiMchdObservation Parse(string json)=>TrueApiMchdContract.ParseResponse(Encoding.UTF8.GetBytes(json),"6671000000",now,now.AddHours(1));
     }
     private static bool Rejects(Action action){try{action();return false;}catch(TrueApiMchdException){return true;}}

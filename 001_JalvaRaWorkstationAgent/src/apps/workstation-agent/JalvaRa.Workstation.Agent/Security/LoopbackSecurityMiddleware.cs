@@ -224,6 +224,10 @@ internal sealed class LoopbackSecurityMiddleware(RequestDelegate next, LoopbackS
                path.StartsWith("/workplace/", StringComparison.Ordinal);
     }
 
+    // The CryptoPro signing extensions whose scripts the signing pages load.
+    private const string SigningExtensionScriptSources =
+        " chrome-extension://epebfcehmdedogndhlcacafjaacknbcm chrome-extension://iifchhfnnmpdbibifmljnfjhpififfog chrome-extension://pfhgbfnnjiafkhfdkmpiflachepdcjod";
+
     private static void ApplyResponseHeaders(
         HttpResponse response,
         PathString requestPath)
@@ -235,7 +239,7 @@ internal sealed class LoopbackSecurityMiddleware(RequestDelegate next, LoopbackS
             requestPath.StartsWithSegments("/chz-auth") ||
             requestPath.StartsWithSegments("/pairing") ||
             requestPath.StartsWithSegments("/withdrawals")
-                ? "default-src 'none'; script-src 'self' chrome-extension://epebfcehmdedogndhlcacafjaacknbcm chrome-extension://iifchhfnnmpdbibifmljnfjhpififfog chrome-extension://pfhgbfnnjiafkhfdkmpiflachepdcjod; style-src 'self'; connect-src 'self'; img-src 'self'; font-src 'none'; object-src 'none'; base-uri 'none'; form-action 'none'; frame-ancestors 'none'; worker-src 'none'; manifest-src 'none'"
+                ? "default-src 'none'; script-src 'self'" + SigningExtensionScriptSources + "; style-src 'self'; connect-src 'self'; img-src 'self'; font-src 'none'; object-src 'none'; base-uri 'none'; form-action 'none'; frame-ancestors 'none'; worker-src 'none'; manifest-src 'none'"
                 : "default-src 'none'; frame-ancestors 'none'; base-uri 'none'; form-action 'none'; object-src 'none'";
         response.Headers["Referrer-Policy"] = "no-referrer";
         response.Headers["X-Content-Type-Options"] = "nosniff";
@@ -247,7 +251,11 @@ internal sealed class LoopbackSecurityMiddleware(RequestDelegate next, LoopbackS
         {
             response.Headers.Remove("X-Frame-Options");
             response.Headers["Content-Security-Policy"] =
-                "default-src 'none'; script-src 'self'; style-src 'self'; connect-src 'self'; img-src 'self'; frame-ancestors " +
+                "default-src 'none'; script-src 'self'" +
+                (requestPath.StartsWithSegments("/chz-auth") || requestPath.StartsWithSegments("/withdrawals")
+                    ? SigningExtensionScriptSources
+                    : "") +
+                "; style-src 'self'; connect-src 'self'; img-src 'self'; frame-ancestors " +
                 VelrinixServerAddresses.FrameAncestors +
                 "; base-uri 'none'; form-action 'none'; object-src 'none'";
         }
