@@ -19,16 +19,17 @@ public sealed class ChzSignInTests
 
     private static string Sha256(string text) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
+    // Pairs an agent and stops it; returns its data folder and organization.
+    private static async Task<(string Home, Guid OrganizationId)> PairedHomeAsync()
+    {
+        await using var first = await AgentProcess.StartAsync();
+        return (first.Home, await StandIn.PairAsync(first));
+    }
+
     // Pairs an agent, then restarts it with the policy bootstrap on; returns it once its signed policy is applied.
     private static async Task<AgentProcess> PairedWithPolicyAsync(bool trueApi, JsonObject? settings = null)
     {
-        string home;
-        await using (var first = await AgentProcess.StartAsync())
-        {
-            home = first.Home;
-            await StandIn.PairAsync(first);
-        }
-
+        var (home, _) = await PairedHomeAsync();
         settings ??= [];
         settings["policyBootstrapEnabled"] = true;
         settings["trueApiProductionEnabled"] = trueApi;
@@ -107,14 +108,7 @@ public sealed class ChzSignInTests
     [Fact]
     public async Task APolicyAnswerCutOffMidBodyIsLoggedAndTheAgentKeepsRunning()
     {
-        string home;
-        Guid organizationId;
-        await using (var first = await AgentProcess.StartAsync())
-        {
-            home = first.Home;
-            organizationId = await StandIn.PairAsync(first);
-        }
-
+        var (home, organizationId) = await PairedHomeAsync();
         await StandIn.AdminAsync("chz/policy/cut-off", new { organizationId });
         await using var agent = await AgentProcess.StartAsync(new JsonObject { ["policyBootstrapEnabled"] = true }, home);
         for (var attempt = 0; attempt < 100 && !agent.Output.Contains("SIGNED_POLICY_SERVER_UNAVAILABLE"); attempt++)
