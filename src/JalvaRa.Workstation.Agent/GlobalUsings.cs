@@ -9,3 +9,7 @@ global using System.Security.Cryptography;
 global using System.Text;
 global using System.Text.Json;
 global using System.Text.RegularExpressions;
+global using System.Net;
+global using System.Net.Http.Json;
+global using System.Net.Sockets;
+global using System.Text.Json.Serialization;
