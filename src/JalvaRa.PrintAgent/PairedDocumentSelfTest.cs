@@ -46,7 +46,7 @@ internal static class PairedDocumentSelfTest
         {
             BaseAddress = Shared.Devices.VelrinixServerAddresses.Primary
         };
-        var first = new PairedPrintTransport(http);
+        var transport = new PairedPrintTransport(http);
         var settingsPath = Path.Combine(directory, "document-settings", "paired-settings.json");
         PairedPrintSettingsWriter.Save(settingsPath, binding with { DocumentPrinter = null });
         Require(File.ReadAllText(settingsPath).Contains("paired-print-settings.v1", StringComparison.Ordinal) &&
@@ -85,14 +85,14 @@ internal static class PairedDocumentSelfTest
         }));
         Require(Refused(() => PairedPrintEntryPoint.ReadBinding(settingsPath)));
         checks++;
-        var claimed = await first.ClaimDocumentAsync(identity, binding);
+        var claimed = await transport.ClaimDocumentAsync(identity, binding);
         Require(claimed?.JobId == lease.JobId && server.LastProtocol == "document-a4-v1");
         checks++;
         server.Status = HttpStatusCode.NoContent;
-        Require(await first.ClaimDocumentAsync(identity, binding) is null);
+        Require(await transport.ClaimDocumentAsync(identity, binding) is null);
         checks++;
         server.Status = HttpStatusCode.NotFound;
-        Require(await Code(() => first.ClaimDocumentAsync(identity, binding)) == "PAIRED_DOCUMENTS_UNSUPPORTED");
+        Require(await Code(() => transport.ClaimDocumentAsync(identity, binding)) == "PAIRED_DOCUMENTS_UNSUPPORTED");
         checks++;
         server.Status = HttpStatusCode.OK;
         var variants = new[]
@@ -113,13 +113,13 @@ internal static class PairedDocumentSelfTest
         foreach (var variant in variants)
         {
             server.Lease = variant;
-            Require(await Code(() => first.ClaimDocumentAsync(identity, binding)) is
+            Require(await Code(() => transport.ClaimDocumentAsync(identity, binding)) is
                 "PAIRED_DOCUMENT_LEASE_SCOPE_REJECTED" or "PAIRED_DOCUMENT_LEASE_INVALID");
             checks++;
         }
         server.Lease = lease;
         var thermalOnlyBinding = binding with { DocumentPrinter = null };
-        Require(await Code(() => first.ClaimDocumentAsync(identity, thermalOnlyBinding)) ==
+        Require(await Code(() => transport.ClaimDocumentAsync(identity, thermalOnlyBinding)) ==
             "PAIRED_DOCUMENT_LEASE_INVALID");
         checks++;
         using var pixels = new Bitmap(315, 472);
@@ -130,7 +130,7 @@ internal static class PairedDocumentSelfTest
             Media = "thermal",
             Pages = [Convert.ToBase64String(png.ToArray())]
         };
-        Require((await first.ClaimDocumentAsync(identity, thermalOnlyBinding))?.Media == "thermal");
+        Require((await transport.ClaimDocumentAsync(identity, thermalOnlyBinding))?.Media == "thermal");
         checks++;
         server.Lease = lease;
         var store = new PairedDocumentReceiptStore(
@@ -138,7 +138,7 @@ internal static class PairedDocumentSelfTest
             protector);
         var printed = new List<(string Printer, int Pages)>();
         var worker = new PairedDocumentWorker(
-            first,
+            transport,
             store,
             (printer, pages) =>
             {
@@ -157,7 +157,7 @@ internal static class PairedDocumentSelfTest
         checks++;
         server.FailCompletion = true;
         var failing = new PairedDocumentWorker(
-            first,
+            transport,
             store,
             (_, _) => throw new InvalidOperationException("synthetic spooler fault"));
         Require(!await PairedPrintRecovery.AttemptAsync(() => failing.StepAsync(
@@ -167,7 +167,7 @@ internal static class PairedDocumentSelfTest
         checks++;
         server.FailCompletion = false;
         var beforeRetry = server.Claims;
-        var restarted = new PairedDocumentWorker(first, store, (_, _) => printed.Add((Printer: "again", Pages: 0)));
+        var restarted = new PairedDocumentWorker(transport, store, (_, _) => printed.Add((Printer: "again", Pages: 0)));
         Require(await restarted.StepAsync(identity, binding) &&
             server.Claims == beforeRetry && printed.Count == 1 && !server.LastCompletionPrinted && store.Read() is null);
         checks++;
@@ -179,7 +179,7 @@ internal static class PairedDocumentSelfTest
         };
         var thermalSent = false;
         var thermal = new PairedDocumentWorker(
-            first,
+            transport,
             store,
             (_, _) => throw new InvalidOperationException("Unexpected office print"),
             (printer, _, width, height) =>

@@ -45,8 +45,8 @@ sealed class PairedDocumentWorker
                 if (PrintRasterMedia.FromPng(encoded[0], 200) is not { Office: false } media
                     || printThermal == null)
                     throw new InvalidOperationException("THERMAL_PRINTER_UNAVAILABLE");
-                printThermal(binding.Printer, encoded[0], (float)media.WidthMm,
-                    (float)media.HeightMm);
+                printThermal(binding.Printer, encoded[0], media.WidthMm,
+                    media.HeightMm);
             } else print(binding.DocumentPrinter, encoded);
             claimed = claimed with
             { State = "completed", Printed = true, SafeCode = null };

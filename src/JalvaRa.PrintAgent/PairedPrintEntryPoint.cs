@@ -63,10 +63,9 @@ internal static class PairedPrintEntryPoint
                     {
                         if (DateTimeOffset.UtcNow >= refreshAt)
                         {
-                            PairedPrintBinding anchor = binding;
                             PrintConfiguration configuration =
                                 await transport.ConfigurationAsync(identity, stop.Token);
-                            bindings = SelectBindings(anchor, configuration);
+                            bindings = SelectBindings(binding, configuration);
                             refreshAt = DateTimeOffset.UtcNow.AddSeconds(60);
                         }
                         PairedPrintBinding selected = bindings[next++ % bindings.Length];
@@ -90,11 +89,10 @@ internal static class PairedPrintEntryPoint
                                 PrintCarrierLabel);
                             workers.Add(key, worker);
                         }
-                        bool labeled = await worker.StepAsync(
+                        processed = await worker.StepAsync(
                             identity,
                             selected,
                             stop.Token);
-                        processed = labeled;
                         if (DateTimeOffset.UtcNow >= documentsPausedUntil)
                         {
                             if (!documentWorkers.TryGetValue(key, out PairedDocumentWorker? documents))
@@ -189,25 +187,25 @@ internal static class PairedPrintEntryPoint
             WindowsImagePrinter.Print(binding.Printer, payload);
         else
             WindowsImagePrinter.Print(binding.Printer, payload,
-                (float)media.WidthMm, (float)media.HeightMm);
+                media.WidthMm, media.HeightMm);
     }
 
     internal static PairedPrintBinding[] SelectBindings(
         PairedPrintBinding anchor,
         PrintConfiguration configuration)
     {
-        PrintBindingChoice[] chronological = configuration.Bindings
+        PrintBindingChoice[] ownerChoices = configuration.Bindings
             .Where(b => b.OwnerId == anchor.Owner)
             .ToArray();
         if (!configuration.Configured ||
             configuration.QueuePrinter != (anchor.QueuePrinter ?? anchor.Printer) ||
-            chronological.Length == 0)
+            ownerChoices.Length == 0)
         {
             throw new PrintAgentProtocolException("PAIRED_PRINT_BINDING_REVOKED");
         }
-        if (chronological.Any(b => b.ErpWarehouseId == Guid.Empty))
+        if (ownerChoices.Any(b => b.ErpWarehouseId == Guid.Empty))
             throw new PrintAgentProtocolException("PAIRED_PRINT_CONFIGURATION_INVALID");
-        PairedPrintBinding[] bindings = chronological
+        PairedPrintBinding[] bindings = ownerChoices
             .Where(
                 b => b.ErpWarehouseId.HasValue ||
                      (b.AccountId == anchor.Account &&

@@ -25,8 +25,8 @@ internal static partial class PairedPrintStartup
         internal WindowsTasks()
         {
             dynamic service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service") ?? throw new InvalidOperationException())!;
-            ((dynamic)service).Connect();
-            folder = ((dynamic)service).GetFolder("\\");
+            service.Connect();
+            folder = service.GetFolder("\\");
         }
 
         public string? Read(string name)

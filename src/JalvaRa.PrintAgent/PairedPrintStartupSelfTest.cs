@@ -29,18 +29,17 @@ internal static class PairedPrintStartupSelfTest
             Require(new PairedPrintStartup.WindowsTasks().Read("ZENVEREL Importer self-test missing " + Guid.NewGuid().ToString("N")) is null);
             checks++;
         }
-        var elevatedXml = PairedPrintStartup.WorkerXml(executable, "S-1-5-21-111-222-333-444");
-        var elevatedDocument = XDocument.Parse(elevatedXml);
+        var workerDocument = XDocument.Parse(PairedPrintStartup.WorkerXml(executable, "S-1-5-21-111-222-333-444"));
         XNamespace namespaceValue = "http://schemas.microsoft.com/windows/2004/02/mit/task";
-        var repetition = elevatedDocument.Descendants(namespaceValue + "LogonTrigger").Single().Element(namespaceValue + "Repetition");
+        var repetition = workerDocument.Descendants(namespaceValue + "LogonTrigger").Single().Element(namespaceValue + "Repetition");
         Require((string?)repetition?.Element(namespaceValue + "Interval") == "PT1M"
                 && (string?)repetition?.Element(namespaceValue + "StopAtDurationEnd") == "false"
                 && repetition?.Element(namespaceValue + "Duration") is null);
         checks++;
-        Require((string?)elevatedDocument.Descendants(namespaceValue + "MultipleInstancesPolicy").Single() == "IgnoreNew"
-                && (string?)elevatedDocument.Descendants(namespaceValue + "ExecutionTimeLimit").Single() == "PT0S");
+        Require((string?)workerDocument.Descendants(namespaceValue + "MultipleInstancesPolicy").Single() == "IgnoreNew"
+                && (string?)workerDocument.Descendants(namespaceValue + "ExecutionTimeLimit").Single() == "PT0S");
         checks++;
-        Require(elevatedDocument.Descendants(namespaceValue + "LogonTrigger").Single().Elements()
+        Require(workerDocument.Descendants(namespaceValue + "LogonTrigger").Single().Elements()
             .Select(element => element.Name.LocalName).SequenceEqual(["Repetition", "Enabled", "UserId"]));
         checks++;
         var modes = new[] { "success", "receipt", "startup-failure", "register-lost-response", "first-install", "repeat", "default-level", "default-level-startup-failure" };
@@ -50,9 +49,9 @@ internal static class PairedPrintStartupSelfTest
             Directory.CreateDirectory(directory);
             var settings = Path.Combine(directory, "paired-settings.json");
             var tasks = new StartupTasks();
-            var originalXml = XmlFor(executable, "S-1-5-21-111-222-333-444");
-            var original = originalXml.Replace("--paired-worker", "--warehouse-worker", StringComparison.Ordinal);
-            var controller = originalXml.Replace("--paired-worker", "--supervisor", StringComparison.Ordinal);
+            var currentWorker = XmlFor(executable, "S-1-5-21-111-222-333-444");
+            var original = currentWorker.Replace("--paired-worker", "--warehouse-worker", StringComparison.Ordinal);
+            var controller = currentWorker.Replace("--paired-worker", "--supervisor", StringComparison.Ordinal);
             if (mode.StartsWith("default-level", StringComparison.Ordinal))
             {
                 original = original.Replace("<RunLevel>LeastPrivilege</RunLevel>", "",
@@ -99,51 +98,51 @@ internal static class PairedPrintStartupSelfTest
             checks++;
             Require(tasks.Read("JalvaRa Print Agent Worker") ==
                 ((mode is "receipt" or "startup-failure" or "register-lost-response" or "default-level-startup-failure")
-                    ? original : originalXml));
+                    ? original : currentWorker));
             checks++;
             Require(mode == "first-install" || tasks.Read("JalvaRa Print Agent Controller") == controller);
             checks++;
             Require(Directory.GetDirectories(Path.Combine(directory, "startup-backups")).Length == (mode == "repeat" ? 2 : 1));
             checks++;
         }
-        foreach (var controller in new[] {
+        foreach (var scenario in new[] {
             "named-user", "foreign-user", "elevated", "empty-level", "unknown-level",
             "duplicate-level", "controller-elevated", "controller-empty-level",
             "service-logon", "wrong-command", "wrong-mode" })
         {
-            var directory = Path.Combine(root, "startup-fixture", controller);
+            var directory = Path.Combine(root, "startup-fixture", scenario);
             Directory.CreateDirectory(directory);
             var settings = Path.Combine(directory, "paired-settings.json");
             var tasks = new StartupTasks();
             var currentWorker = XmlFor(executable, "S-1-5-21-111-222-333-444");
             var workerXml = currentWorker.Replace(
-                "S-1-5-21-111-222-333-444", controller == "foreign-user"
+                "S-1-5-21-111-222-333-444", scenario == "foreign-user"
                     ? "OTHER-PC\\Warehouse" : "SYNTHETIC-PC\\Warehouse",
                 StringComparison.Ordinal).Replace("--paired-worker", "--warehouse-worker", StringComparison.Ordinal);
-            if (controller == "elevated")
+            if (scenario == "elevated")
                 workerXml = workerXml.Replace("LeastPrivilege", "HighestAvailable", StringComparison.Ordinal);
-            if (controller == "empty-level")
+            if (scenario == "empty-level")
                 workerXml = workerXml.Replace("LeastPrivilege", "", StringComparison.Ordinal);
-            if (controller == "unknown-level")
+            if (scenario == "unknown-level")
                 workerXml = workerXml.Replace("LeastPrivilege", "Limited", StringComparison.Ordinal);
-            if (controller == "duplicate-level")
+            if (scenario == "duplicate-level")
                 workerXml = workerXml.Replace("<RunLevel>LeastPrivilege</RunLevel>",
                     "<RunLevel>LeastPrivilege</RunLevel><RunLevel>HighestAvailable</RunLevel>",
                     StringComparison.Ordinal);
-            if (controller == "service-logon")
+            if (scenario == "service-logon")
                 workerXml = workerXml.Replace("InteractiveToken", "ServiceAccount", StringComparison.Ordinal);
-            if (controller == "wrong-command")
+            if (scenario == "wrong-command")
                 workerXml = workerXml.Replace("JalvaRa.PrintAgent.exe", "Unrelated.exe", StringComparison.Ordinal);
-            if (controller == "wrong-mode")
+            if (scenario == "wrong-mode")
                 workerXml = workerXml.Replace("--warehouse-worker", "--unknown-mode", StringComparison.Ordinal);
             tasks.Register("JalvaRa Print Agent Worker", workerXml);
             tasks.Start("JalvaRa Print Agent Worker");
             var controllerXml = currentWorker.Replace(
                 "S-1-5-21-111-222-333-444", "SYNTHETIC-PC\\Warehouse", StringComparison.Ordinal)
                 .Replace("--paired-worker", "--supervisor", StringComparison.Ordinal);
-            if (controller == "controller-elevated")
+            if (scenario == "controller-elevated")
                 controllerXml = controllerXml.Replace("LeastPrivilege", "HighestAvailable", StringComparison.Ordinal);
-            if (controller == "controller-empty-level")
+            if (scenario == "controller-empty-level")
                 controllerXml = controllerXml.Replace("LeastPrivilege", "", StringComparison.Ordinal);
             tasks.Register("JalvaRa Print Agent Controller", controllerXml);
             tasks.Start("JalvaRa Print Agent Controller");
@@ -154,23 +153,23 @@ internal static class PairedPrintStartupSelfTest
             {
                 await PairedPrintStartup.EnableAsync(executable, settings, binding, tasks,
                     () => { }, () => Task.CompletedTask, "S-1-5-21-111-222-333-444",
-                    sid => Find(sid));
+                    account => Find(account));
             }
             catch (InvalidOperationException ex) when (ex.Message == "PRINT_TASK_NOT_RECOGNIZED")
             {
                 failed = true;
             }
-            Require(failed == (controller is not "named-user"));
+            Require(failed == (scenario is not "named-user"));
             checks++;
             Require(tasks.Read("JalvaRa Print Agent Worker")
-                == (controller is "named-user" ? currentWorker : workerXml));
+                == (scenario is "named-user" ? currentWorker : workerXml));
             checks++;
             Require(PairedPrintEntryPoint.ReadBinding(settings).Printer
-                == (controller is "named-user" ? binding.Printer : "Old printer"));
+                == (scenario is "named-user" ? binding.Printer : "Old printer"));
             checks++;
-            Require(controller is "named-user" || tasks.StopCalls == stopsBefore);
+            Require(scenario is "named-user" || tasks.StopCalls == stopsBefore);
             checks++;
-            Require(controller is "named-user" || !Directory.Exists(Path.Combine(directory, "startup-backups")));
+            Require(scenario is "named-user" || !Directory.Exists(Path.Combine(directory, "startup-backups")));
             checks++;
         }
         return checks;
@@ -182,7 +181,7 @@ internal static class PairedPrintStartupSelfTest
             throw new InvalidOperationException("PRINT_STARTUP_SELF_TEST_FAILED");
     }
 
-    internal static string? Find(string sid) => sid == "SYNTHETIC-PC\\Warehouse"
+    internal static string? Find(string account) => account == "SYNTHETIC-PC\\Warehouse"
         ? "S-1-5-21-111-222-333-444" : null;
 
     private sealed class StartupTasks : PairedPrintStartup.Tasks

@@ -319,10 +319,10 @@ internal sealed class PairedPrintTransport
             throw Failure("PAIRED_PRINT_LEASE_SUPERSEDED");
         if (response.StatusCode != HttpStatusCode.OK)
             throw Failure("PAIRED_PRINT_COMPLETION_REJECTED");
-        byte[] response_body = await Read(response.Content, 4096, ct);
+        byte[] body = await Read(response.Content, 4096, ct);
         try
         {
-            using JsonDocument document = JsonDocument.Parse(response_body);
+            using JsonDocument document = JsonDocument.Parse(body);
             JsonElement root = document.RootElement;
             if (root.GetProperty("schema").GetString()
                     != "jalvara.paired-print-completion.v1"
@@ -335,7 +335,7 @@ internal sealed class PairedPrintTransport
         {
             throw Failure("PAIRED_PRINT_COMPLETION_INVALID");
         }
-        finally { CryptographicOperations.ZeroMemory(response_body); }
+        finally { CryptographicOperations.ZeroMemory(body); }
     }
 
     static HttpRequestMessage Request(string operation, PairedDeviceToken identity, object body)

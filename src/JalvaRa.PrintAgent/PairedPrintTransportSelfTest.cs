@@ -36,7 +36,7 @@ internal static class PairedPrintTransportSelfTest
         var transport = new PairedPrintTransport(client);
         var checks = await PairedPrintWakeSelfTest.RunAsync();
         var queueSecondAccount = Guid.NewGuid();
-        var queueMarketplace = Guid.NewGuid();
+        var queueSecondWarehouse = Guid.NewGuid();
         var erpWarehouseId = Guid.NewGuid();
         var configuration = new PrintConfiguration(
             "jalvara.paired-print-configuration.v1", true, binding.Printer,
@@ -44,7 +44,7 @@ internal static class PairedPrintTransportSelfTest
                 new(binding.Owner, "owner", binding.Account, "WB", binding.Warehouse,
                     "warehouse", erpWarehouseId),
                 new(binding.Owner, "owner", queueSecondAccount, "Ozon",
-                    queueMarketplace, "warehouse", erpWarehouseId),
+                    queueSecondWarehouse, "warehouse", erpWarehouseId),
                 new(Guid.NewGuid(), "other owner",
                     Guid.NewGuid(), "other", binding.Warehouse,
                     "warehouse", erpWarehouseId),
@@ -55,7 +55,7 @@ internal static class PairedPrintTransportSelfTest
         Require(bindings.Length == 3 && bindings.Select(b => b.Account).ToHashSet().SetEquals(
             new HashSet<Guid> { binding.Account, queueSecondAccount, configuration.Bindings[3].AccountId }) &&
             bindings.All(b => b.Printer == binding.Printer && b.Owner == binding.Owner) &&
-            bindings.Single(b => b.Account == queueSecondAccount).Warehouse == queueMarketplace &&
+            bindings.Single(b => b.Account == queueSecondAccount).Warehouse == queueSecondWarehouse &&
             bindings.Single(b => b.Account == binding.Account).Warehouse == binding.Warehouse);
         checks++;
         var missingErp = configuration with
@@ -307,8 +307,8 @@ internal static class PairedPrintTransportSelfTest
         checks++;
         scripted.InvalidConfiguration = false;
 
-        int[] configurationStatuses = [408, 429, 500, 502, 503, 504];
-        foreach (var status in configurationStatuses)
+        int[] retryableStatuses = [408, 429, 500, 502, 503, 504];
+        foreach (var status in retryableStatuses)
         {
             scripted.OverrideStatus = (HttpStatusCode)status;
             foreach (var operation in (Func<Task>[])
@@ -503,7 +503,7 @@ internal static class PairedPrintTransportSelfTest
             }
             if (uri.AbsolutePath == "/api/v1/devices/print/jobs/configuration")
             {
-                var response = ErpWarehouseId is { } erp
+                var binding = ErpWarehouseId is { } erp
                     ? new
                     {
                         owner = Lease.Owner,
@@ -530,7 +530,7 @@ internal static class PairedPrintTransportSelfTest
                         schema = "jalvara.paired-print-configuration.v1",
                         approved = true,
                         queuePrinter = "Synthetic queue",
-                        bindings = new[] { response }
+                        bindings = new[] { binding }
                     })
                 };
             }

@@ -15,7 +15,7 @@ internal static class WindowsImagePrinter
     private const int PageHeightMillimeters = 40;
 
     public static void Print(string printerName, byte[] pngPayload) =>
-        Print(printerName, pngPayload, 59, 40, legacyLayout: true);
+        Print(printerName, pngPayload, PageWidthMillimeters, PageHeightMillimeters, legacyLayout: true);
 
     public static void Print(
         string printerName,
