@@ -110,14 +110,14 @@ internal static class AgentSignerAdmissionSelfTest
                 identity.PolicyKey,
                 clock,
                 allowPairedBackend: true);
-            var inheritedState = await paired.VerifyAsync(
+            var pairedSigner = await paired.VerifyAsync(
                 binding,
                 "synthetic-challenge",
                 "synthetic-signature",
                 CancellationToken.None,
                 "synthetic-grant");
-            Ok(inheritedState.RequiresMchd &&
-                inheritedState.RecheckTicket == "synthetic-ticket",
+            Ok(pairedSigner.RequiresMchd &&
+                pairedSigner.RecheckTicket == "synthetic-ticket",
                 "paired_admission_keeps_mchd_and_recheck_ticket");
         }
 
@@ -201,7 +201,7 @@ internal static class AgentSignerAdmissionSelfTest
                     state.GetProductionSessionBinding().SessionId == activeSession.SessionId,
                 "selecting_renewal_keeps_previous_session_" + status);
             var authentication = new Authentication(clock);
-            var exchange = new Admission(clock);
+            var admission = new Admission(clock);
             using var mchd = TrueApiMchdTransport.CreateForSelfTest(
                 new Handler(_ => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
                 {
@@ -227,7 +227,7 @@ internal static class AgentSignerAdmissionSelfTest
                 vault,
                 state,
                 new ChzVerificationWorkerTelemetry(false, clock),
-                exchange,
+                admission,
                 mchd);
             var challenge = await ceremony.BeginAsync(new BeginBrowserAuthenticationRequest(
                     BeginBrowserAuthenticationSchema,
@@ -253,7 +253,7 @@ internal static class AgentSignerAdmissionSelfTest
                 var completed = await ceremony.CompleteAsync(proof, binding, CancellationToken.None);
                 Ok(completed.TrueApiAuthenticationCompleted &&
                         completed.UpstreamRequestsSent == 3 &&
-                        exchange.Calls == 2 &&
+                        admission.Calls == 2 &&
                         vault.GetSnapshot().Present &&
                         vault.GetSnapshot().SessionId != activeSession.SessionId &&
                         vault.GetSnapshot().ExpiresAtUtc == clock.GetUtcNow().AddHours(2),
@@ -338,14 +338,14 @@ internal static class AgentSignerAdmissionSelfTest
             TrustedPolicy(10, [binding.CertificateSha256]), "synthetic-station", preserveActiveSession: false);
         using var restartedVault = new TrueApiSessionVault(clock);
         var scheduledAuthentication = new Authentication(clock);
-        var scheduledExchange = new Admission(clock);
+        var scheduledAdmission = new Admission(clock);
         using var scheduledCeremony = new BrowserAuthenticationCeremony(
             clock,
             scheduledAuthentication,
             restartedVault,
             restartedAgent,
             new ChzVerificationWorkerTelemetry(false, clock),
-            scheduledExchange);
+            scheduledAdmission);
         var scheduledAt = clock.GetUtcNow();
         var schedule = new ScheduledChzWindow(
             binding.LegalEntityId,
@@ -354,7 +354,7 @@ internal static class AgentSignerAdmissionSelfTest
             scheduledAt.AddMinutes(15),
             scheduledAt.AddMinutes(45),
             scheduledAt.AddSeconds(20));
-        var scheduledTicket = await scheduledCeremony.OpenScheduledAsync(
+        var scheduledSessionId = await scheduledCeremony.OpenScheduledAsync(
             schedule,
             scheduledAt.AddDays(-1),
             scheduledAt.AddDays(1),
@@ -364,9 +364,9 @@ internal static class AgentSignerAdmissionSelfTest
                 return "synthetic-signature";
             },
             CancellationToken.None);
-        Ok(scheduledTicket is not null &&
+        Ok(scheduledSessionId is not null &&
             restartedVault.GetSnapshot().ExpiresAtUtc == schedule.EndUtc &&
-            scheduledExchange.ScheduledCalls == 2 &&
+            scheduledAdmission.ScheduledCalls == 2 &&
             scheduledAuthentication.Calls == 1,
             "scheduled_grant_before_and_after_upstream");
         var duplicateSchedule = await scheduledCeremony.OpenScheduledAsync(

@@ -204,8 +204,8 @@ internal sealed class BrowserAuthenticationCeremony : IDisposable
                 }
                 return new BrowserAuthenticationAcceptedResponse("velrinix.workstation-agent.chz.browser-auth.accepted.v1", ceremony.AttemptId, "AUTH_SUCCEEDED", true, true, true, true, true, false, false, true, ceremony.UpstreamRequestsSent + 1 + (localSigner.RequiresMchd ? 1 : 0), false);
             }
-            var ignored = TrueApiAuthenticationContract.CreateSignInRequest(ceremony.TrueApiChallenge, request.AttachedSignatureBase64, ceremony.Binding.OrganisationInn);
-            CryptographicOperations.ZeroMemory(ignored);
+            var signInRequest = TrueApiAuthenticationContract.CreateSignInRequest(ceremony.TrueApiChallenge, request.AttachedSignatureBase64, ceremony.Binding.OrganisationInn);
+            CryptographicOperations.ZeroMemory(signInRequest);
             return new BrowserAuthenticationAcceptedResponse("velrinix.workstation-agent.chz.browser-auth.accepted.v1", ceremony.AttemptId, "SIGNATURE_CONTRACT_ACCEPTED_NO_TRUE_API_CALL", true, true, true, true, false, false, false, false, 0, false);
         }
         catch (TrueApiAuthenticationException) { throw new AgentStateException("BROWSER_AUTHENTICATION_SIGNATURE_INVALID", StatusCodes.Status400BadRequest, false, false, 0); }

@@ -24,7 +24,7 @@ internal static class ChzVerificationLeaseContract
         });
         if (!reader.Read() || reader.TokenType != JsonTokenType.StartObject)
             throw Invalid();
-        Guid? verificationId = null, sessionToken = null, legalEntityId = null,
+        Guid? verificationId = null, leaseToken = null, legalEntityId = null,
             scopeId = null, marketplaceAccountId = null;
         string schema = null;
         string externalOrderId = null, workstationId = null, gtin = null;
@@ -33,8 +33,8 @@ internal static class ChzVerificationLeaseContract
         long? revision = null;
         DateTimeOffset? expiresAt = null;
         byte[] markingCode = null;
-        bool browserHasCode = false, serverPersistsCode = false;
-        bool ozon = false, legacy = false;
+        bool notExposedToBrowser = false, notPersistedByServer = false;
+        bool ozon = false, schemaAccepted = false;
         var seen = new HashSet<string>(StringComparer.Ordinal);
         int count = 0;
         try
@@ -49,7 +49,7 @@ internal static class ChzVerificationLeaseContract
                 {
                     schema = ReadBoundedString(ref reader, 64);
                     ozon = schema == "jalvara.ozon-chz-agent-lease.v1";
-                    legacy = schema == "jalvara.chz-agent-lease.v1" ||
+                    schemaAccepted = schema == "jalvara.chz-agent-lease.v1" ||
                         (allowOzon && ozon);
                 }
                 else if (reader.ValueTextEquals("scopeId"u8))
@@ -87,7 +87,7 @@ internal static class ChzVerificationLeaseContract
                 else if (reader.ValueTextEquals("verificationId"u8))
                     verificationId = ReadGuid(ref reader);
                 else if (reader.ValueTextEquals("leaseToken"u8))
-                    sessionToken = ReadGuid(ref reader);
+                    leaseToken = ReadGuid(ref reader);
                 else if (reader.ValueTextEquals("workstationId"u8))
                     workstationId = ReadBoundedString(ref reader, 128);
                 else if (reader.ValueTextEquals("leaseExpiresAtUtc"u8))
@@ -114,21 +114,21 @@ internal static class ChzVerificationLeaseContract
                     }
                 }
                 else if (reader.ValueTextEquals("markingCodeExposedToBrowser"u8))
-                    browserHasCode = ReadFalse(ref reader);
+                    notExposedToBrowser = ReadFalse(ref reader);
                 else if (reader.ValueTextEquals("markingCodePersistedByServer"u8))
-                    serverPersistsCode = ReadFalse(ref reader);
+                    notPersistedByServer = ReadFalse(ref reader);
                 else
                     throw Invalid();
             }
             if (reader.TokenType != JsonTokenType.EndObject ||
                 reader.Read() ||
                 count != (ozon ? 16 : 11) ||
-                !legacy ||
+                !schemaAccepted ||
                 verificationId is null || verificationId == Guid.Empty ||
-                sessionToken is null || sessionToken == Guid.Empty ||
+                leaseToken is null || leaseToken == Guid.Empty ||
                 legalEntityId is null || legalEntityId == Guid.Empty ||
-                !browserHasCode ||
-                !serverPersistsCode ||
+                !notExposedToBrowser ||
+                !notPersistedByServer ||
                 !string.Equals(workstationId, expectedWorkstationId, StringComparison.Ordinal) ||
                 expiresAt is null ||
                 expiresAt <= nowUtc ||
@@ -170,7 +170,7 @@ internal static class ChzVerificationLeaseContract
                 throw Invalid();
             var result = new ChzVerificationLease(
                 verificationId.Value,
-                sessionToken.Value,
+                leaseToken.Value,
                 legalEntityId.Value,
                 expectedWorkstationId,
                 expiresAt.Value,

@@ -32,10 +32,10 @@ internal static class ChzVerificationLeaseContractSelfTest
         };
         try
         {
-            bool Ok(bool t, bool e, bool d = false)
+            bool Ok(bool allowOzon, bool expectValid, bool duplicateOrdinal = false)
             {
                 var body = JsonSerializer.SerializeToUtf8Bytes(fields);
-                if (d)
+                if (duplicateOrdinal)
                 {
                     var variant = System.Text.Encoding.UTF8.GetBytes(
                         System.Text.Encoding.UTF8.GetString(body)[..^1] +
@@ -46,14 +46,14 @@ internal static class ChzVerificationLeaseContractSelfTest
                 try
                 {
                     using var lease = ChzVerificationLeaseContract.Parse(
-                        body, "test-workstation", now, t);
-                    return e && lease.ExternalOrderId is null &&
+                        body, "test-workstation", now, allowOzon);
+                    return expectValid && lease.ExternalOrderId is null &&
                         lease.OzonUnit is { Ordinal: 2, AssignmentRevision: 1, Sku: "3001" };
                 }
                 catch (Exception ex) when (
                     ex is ChzVerificationWorkerException or JsonException or InvalidOperationException)
                 {
-                    return !e;
+                    return !expectValid;
                 }
                 finally
                 {

@@ -229,21 +229,21 @@ internal sealed partial class ChzVerificationQueueWorker : BackgroundService
     private static JalvaRa.Shared.Chz.ChzCompletionClassification NormalizeFailure(string safeCode) =>
         JalvaRa.Shared.Chz.ChzCompletionCodeContract.NormalizeTrueApiFailure(safeCode);
 
-    private async Task<ChzVerificationLease?> ClaimAsync(Guid owner, PairedDeviceToken? identity, CancellationToken cancellationToken)
+    private async Task<ChzVerificationLease?> ClaimAsync(Guid legalEntityId, PairedDeviceToken? identity, CancellationToken cancellationToken)
     {
         var endpoint = identity is null ? ClaimEndpoint : new Uri(options.ServerBaseAddress, "api/v1/devices/chz/jobs/claim");
         var workstation = identity?.WorkstationId ?? options.WorkstationId;
         using var request = CreateAuthenticatedRequest(HttpMethod.Post, endpoint,
             identity is null
                 ? JsonContent.Create(new { WorkstationId = workstation })
-                : JsonContent.Create(new { WorkstationId = workstation, LegalEntityId = owner }),
+                : JsonContent.Create(new { WorkstationId = workstation, LegalEntityId = legalEntityId }),
             identity);
         if (identity is not null)
             request.Headers.Add("X-VELRINIX-Queue-Prefer", Interlocked.Increment(ref claimPreference) % 2 == 0 ? "ozon" : "wb");
         using var response = await SendServerAsync(request, cancellationToken);
         if (response.StatusCode == HttpStatusCode.NoContent) return null;
         ValidateServerResponse(response, endpoint);
-        var payload = await ReadBoundedAsync(response.Content, 4096, cancellationToken);
+        var payload = await ReadBoundedAsync(response.Content, ChzVerificationLeaseContract.MaximumResponseBytes, cancellationToken);
         try { return ChzVerificationLeaseContract.Parse(payload, workstation, timeProvider.GetUtcNow(), identity is not null); }
         finally { CryptographicOperations.ZeroMemory(payload); }
     }

@@ -74,9 +74,8 @@ internal static class DevicePairingClientSelfTest
                         TimeSpan.FromMilliseconds(5)));
                     requests++;
                 }
-                int withdrawalRequests = await WithdrawalSubmissionClientSelfTest
+                requests += await WithdrawalSubmissionClientSelfTest
                     .RunAsync(client);
-                requests += withdrawalRequests;
                 PairedDeviceToken protectedToken = ProtectedPairedDeviceReader.Read(directory, protector);
                 try
                 {

@@ -53,7 +53,7 @@ internal static class PairedPrintConfigurationLauncher
 
     internal static bool OpenAfterConnection(int capabilities, string? printSettingsPath = null)
     {
-        if ((capabilities & 1) == 0)
+        if ((capabilities & (int)DeviceCapabilities.InventoryPrint) == 0)
         {
             return false;
         }

@@ -24,10 +24,10 @@ internal sealed class PlaceDirectoryClient : IDisposable
     internal object Context()
     {
         using var _ = pairing.ReadTransportIdentity();
-        var proof = vault.GetAuthorityCheck()
+        var authority = vault.GetAuthorityCheck()
             ?? throw new AgentStateException("WITHDRAWAL_CHZ_AUTH_REQUIRED", 409, false, false);
-        vault.RequireFreshAuthority(proof.SessionId);
-        return new { legalEntityId = proof.Proof.Binding.LegalEntityId };
+        vault.RequireFreshAuthority(authority.SessionId);
+        return new { legalEntityId = authority.Proof.Binding.LegalEntityId };
     }
 
     internal async Task<object> PlacesAsync(CancellationToken ct = default)
@@ -40,12 +40,12 @@ internal sealed class PlaceDirectoryClient : IDisposable
         try
         {
             using var _ = pairing.ReadTransportIdentity();
-            var proof = vault.GetAuthorityCheck()
+            var authority = vault.GetAuthorityCheck()
                 ?? throw new AgentStateException("WITHDRAWAL_CHZ_AUTH_REQUIRED", 409, false, false);
-            var binding = proof.Proof.Binding;
+            var binding = authority.Proof.Binding;
             using SensitiveDocumentReadback document = await readback.ReadModDirectoryAsync(
                 vault,
-                proof.SessionId,
+                authority.SessionId,
                 binding.TenantId,
                 binding.LegalEntityId,
                 binding.OrganisationInn,

@@ -181,7 +181,7 @@ internal static class SessionAuthoritySelfTest
                 throw new InvalidOperationException("Unexpected synthetic route.");
             Calls++;
             if (Pending is not null) await Pending.Task.WaitAsync(cancellationToken);
-            var response = new HttpResponseMessage(ResponseStatus)
+            return new HttpResponseMessage(ResponseStatus)
             {
                 RequestMessage = request,
                 Content = JsonContent.Create(new TrueApiMchdSearchResponse(
@@ -189,7 +189,6 @@ internal static class SessionAuthoritySelfTest
                     new TrueApiMchdDelegationDto("6671000000", Status, "2026-09-01T00:00:00.000Z", "2026-10-01T00:00:00.000Z")
                 ]))
             };
-            return response;
         }
     }
 }

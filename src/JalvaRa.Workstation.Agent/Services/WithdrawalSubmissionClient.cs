@@ -91,7 +91,7 @@ internal sealed partial class WithdrawalSubmissionClient(
                         || address.ValueKind != JsonValueKind.String || string.IsNullOrEmpty(address.GetString())
                         || address.GetString()!.Length > 1024 || address.GetString()!.Any(char.IsControl)
                         || !entry.TryGetProperty("fiasId", out var place)
-                        || place.ValueKind != JsonValueKind.String || !place.TryGetGuid(out var fiaceId) || fiaceId == Guid.Empty)
+                        || place.ValueKind != JsonValueKind.String || !place.TryGetGuid(out var fiasId) || fiasId == Guid.Empty)
                     {
                         continue;
                     }
@@ -103,7 +103,7 @@ internal sealed partial class WithdrawalSubmissionClient(
                     {
                         continue;
                     }
-                    entries.Add(new { address = address.GetString()!, fiasId = fiaceId, kpp });
+                    entries.Add(new { address = address.GetString()!, fiasId, kpp });
                 }
                 return new { legalEntityId = binding.LegalEntityId, entries };
             }
@@ -369,8 +369,7 @@ internal sealed partial class WithdrawalSubmissionClient(
             using var response = await server.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
             if (response.RequestMessage?.RequestUri == request.RequestUri && response.StatusCode != System.Net.HttpStatusCode.OK)
             {
-                var failure = await ReadFailureCodeAsync(response, timeout.Token);
-                throw new AgentStateException(failure, 409, false, false, 0);
+                throw new AgentStateException(await ReadFailureCodeAsync(response, timeout.Token), 409, false, false, 0);
             }
             if (response.RequestMessage?.RequestUri != request.RequestUri
                 || response.StatusCode != System.Net.HttpStatusCode.OK

@@ -373,12 +373,11 @@ internal static class WithdrawalSubmissionClientSelfTest
                 default:
                     throw new InvalidOperationException("SYNTHETIC_UNEXPECTED_ROUTE");
             }
-            var response = new HttpResponseMessage(HttpStatusCode.OK)
+            return new HttpResponseMessage(HttpStatusCode.OK)
             {
                 RequestMessage = request,
                 Content = JsonContent.Create(value)
             };
-            return response;
         }
     }
 

@@ -3,7 +3,6 @@ using System.Net;
 using System.Security.Cryptography;
 using JalvaRa.Shared.Devices;
 using JalvaRa.Workstation.Agent.Contracts;
-using TransportDeviceToken = JalvaRa.Shared.Devices.PairedDeviceToken;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -65,7 +64,7 @@ internal sealed partial class WorkstationPolicyBootstrapWorker(
     private async Task<DateTimeOffset> FetchAndApplyAsync(
         bool preserveActiveSession, CancellationToken cancellationToken)
     {
-        using TransportDeviceToken? identity = options.UsePairedDevice
+        using PairedDeviceToken? identity = options.UsePairedDevice
             ? pairing?.ReadTransportIdentity() ?? throw new PolicyBootstrapException("DEVICE_NOT_PAIRED")
             : null;
         var deviceToken = identity?.PolicyKey() ?? ReadDeviceToken();
